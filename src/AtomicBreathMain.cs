@@ -6,6 +6,9 @@ using Il2CppSLZ.Marrow;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(AtomicBreathMod.AtomicBreathMain), "AtomicBreath", "4.0.0", "Ultimate Godzilla Avatar Pack")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace AtomicBreathMod
 {
     /// <summary>
@@ -580,7 +583,7 @@ namespace AtomicBreathMod
             float ignite = Mathf.Max(spread, BreathSettings.ShinIgniteDelaySeconds.Value);
             float fire = BreathSettings.ShinFireDurationSeconds.Value;
 
-            shins.Add(new ShinSequence(origin, radius, spread, ignite, fire, local: true));
+            shins.Add(new ShinSequence(origin, radius, spread, ignite, fire, isOwner: true));
             FusionBridge.SendShin(origin, radius, spread, ignite, fire);
 
             // The tail time counts from the sequence start, but UpdateShins also waits for Idle.
@@ -1274,17 +1277,17 @@ namespace AtomicBreathMod
             while (FusionBridge.IncomingNukes.TryDequeue(out NukePacket nuke))
             {
                 if (!apply) continue;
-                // Remote blasts get 0 as the third argument and animate off. Only the sent player
+                // Remote blasts get 0 as the third argument and damage off. Only the sent player
                 // damage is passed on.
                 nukes.Add(new NukeEffect(nuke.Position, nuke.Radius, 0f, nuke.Push, nuke.Height,
-                    nuke.Core, nuke.Glow, nuke.UseBreathColor, animate: false, nuke.PlayerDamage));
+                    nuke.Core, nuke.Glow, nuke.UseBreathColor, damageEnabled: false, nuke.PlayerDamage));
                 BreathAudio.PlayBoom(nuke.Position, BreathSettings.SoundVolume.Value);
             }
             while (FusionBridge.IncomingShins.TryDequeue(out ShinPacket shin))
             {
                 if (!apply) continue;
                 shins.Add(new ShinSequence(shin.Origin, shin.Radius, shin.SpreadSeconds,
-                    shin.IgniteSeconds, shin.FireSeconds, local: false));
+                    shin.IgniteSeconds, shin.FireSeconds, isOwner: false));
             }
             while (FusionBridge.IncomingClashes.TryDequeue(out ClashPacket clash))
             {
@@ -1501,7 +1504,7 @@ namespace AtomicBreathMod
                 BreathSettings.NukeDamage.Value,
                 BreathSettings.NukePushForce.Value,
                 height,
-                local.Core, local.Glow, useBreath, animate: true, 0f));
+                local.Core, local.Glow, useBreath, damageEnabled: true, 0f));
 
             BreathAudio.PlayBoom(pendingNukePoint, BreathSettings.SoundVolume.Value);
 

@@ -225,7 +225,7 @@ public class BiteAttack
         if (holdingPlayer)
         {
             // Sent before anything is cleared. It still reaches the player in heldPlayerId.
-            SendBite(BiteStage.Release, Vector3.zero, Vector3.zero, 0f, 0f, 0f, true);
+            SendBite(BitePacket.StageRelease, Vector3.zero, Vector3.zero, 0f, 0f, 0f, true);
         }
 
         heldBody = null;
@@ -298,7 +298,7 @@ public class BiteAttack
             {
                 sendTimer = HoldSendIntervalSeconds;
                 SendBite(
-                    BiteStage.Hold,
+                    BitePacket.StageHold,
                     mouthPoint,
                     Vector3.zero,
                     0f,
@@ -377,7 +377,7 @@ public class BiteAttack
             float damage = BreathSettings.BitePlayerDamagePercent.Value * ChompShareOfPlayerDamage;
 
             SendBite(
-                BiteStage.Throw,
+                BitePacket.StageFling,
                 mouth,
                 direction,
                 damage,
@@ -440,7 +440,7 @@ public class BiteAttack
 
             // Sent reliably so the start of the hold and the bite's damage share are not lost.
             SendBite(
-                BiteStage.Hold,
+                BitePacket.StageHold,
                 holdPoint,
                 Vector3.zero,
                 damagePercent,
@@ -513,7 +513,7 @@ public class BiteAttack
         // Every field is written, so nothing from an earlier breath carries into the bite. Only
         // index 0 is used.
         local.Style = BeamStyle.Bite;
-        local.Phase = NetworkBreathSystem.PhaseStart;
+        local.Phase = BeamActor.PhaseFiring;
         local.Count = 1;
 
         local.Starts[0] = start;
@@ -539,7 +539,7 @@ public class BiteAttack
     /// </summary>
     void Finish(BeamActor local)
     {
-        local.Phase = NetworkBreathSystem.PhaseIdle;
+        local.Phase = BeamActor.PhaseOff;
         local.OverrideNetworkDamage = false;
         local.PlayerDamage = 0f;
         local.PlayerPush = 0f;

@@ -2,7 +2,6 @@
 // keeps its page tree so the host can find an element by its path of labels and press or set it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
 
@@ -107,19 +106,26 @@ namespace BoneLib.BoneMenu
         public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback) => Add(new BoolElement(name, color, startingValue, callback));
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback) => Add(new EnumElement(name, color, startingValue, callback));
 
-        // The element at a path of labels joined with '/', searched from this page; null when there is none.
+        // The element at a path of labels joined with '/' (labels may hold '/' themselves, and a label
+        // "Name: value" also answers to "Name"), searched from this page; null when there is none.
         public Element Find(string path)
         {
-            Page page = this;
-            string[] parts = path.Split('/');
-            for (int i = 0; i < parts.Length; i++)
+            Element best = null;
+            int bestLength = -1;
+            foreach (Element element in elements)
             {
-                Element element = page.elements.LastOrDefault(e => e.ElementName == parts[i]);
-                if (element == null || i == parts.Length - 1) return element;
-                if (!(element is PageLinkElement link)) return null;
-                page = link.LinkedPage;
+                int colon = element.ElementName.IndexOf(": ", StringComparison.Ordinal);
+                foreach (string label in new[] { element.ElementName, colon > 0 ? element.ElementName.Substring(0, colon) : null })
+                {
+                    if (label != null && label.Length > bestLength && (path == label || path.StartsWith(label + "/", StringComparison.Ordinal)))
+                    {
+                        best = element;
+                        bestLength = label.Length;
+                    }
+                }
             }
-            return null;
+            if (best == null || bestLength == path.Length) return best;
+            return best is PageLinkElement link ? link.LinkedPage.Find(path.Substring(bestLength + 1)) : null;
         }
     }
 }

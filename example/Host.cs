@@ -199,7 +199,7 @@ namespace ExampleHost
 
         private static string Hand(string[] words, int index) => words.Length > index ? words[index] : "right";
 
-        // The button is down on the first frame and held for all of them.
+        // The button (or buttons joined with '+') is down on the first frame and held for all of them.
         private void Buttons(string button, string hand, int count)
         {
             List<BaseController> controllers = new List<BaseController>();
@@ -207,10 +207,12 @@ namespace ExampleHost
             if (hand != "right") controllers.Add(Player.LeftController);
             for (int i = 0; i < count; i++)
             {
-                foreach (BaseController c in controllers) SetButton(c, button, true, i == 0);
+                foreach (BaseController c in controllers)
+                    foreach (string part in button.Split('+')) SetButton(c, part, true, i == 0);
                 Frame();
             }
-            foreach (BaseController c in controllers) SetButton(c, button, false, false);
+            foreach (BaseController c in controllers)
+                foreach (string part in button.Split('+')) SetButton(c, part, false, false);
         }
 
         private static void SetButton(BaseController c, string button, bool held, bool down)
@@ -266,7 +268,10 @@ namespace ExampleHost
             switch (element)
             {
                 case null: Console.WriteLine("menu: no element " + text); return;
-                case FunctionElement function: function.Invoke(); return;
+                case FunctionElement function:
+                    function.Invoke();
+                    Console.WriteLine("pressed " + function.ElementName);
+                    return;
                 case FloatElement number when value == null: Console.WriteLine(text + " = " + F(number.Value)); return;
                 case BoolElement flag when value == null: Console.WriteLine(text + " = " + flag.Value); return;
                 case EnumElement choice when value == null: Console.WriteLine(text + " = " + choice.Value); return;

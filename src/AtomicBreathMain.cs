@@ -446,7 +446,7 @@ namespace AtomicBreathMod
             local.Simple = false;
             local.ForceSmoke = false;
             local.FlameJet = 0f;
-            damageAllowed = true;
+            damageAllowed = BreathSettings.CurrentBeamStyle != BeamStyle.ShinGodzilla;   // Shin opens with its harmless gas
 
             // Clearing the follow directions makes each hand beam start from its current arm
             // direction, not from the last attack's.

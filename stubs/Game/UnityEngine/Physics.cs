@@ -197,7 +197,7 @@ namespace UnityEngine
             {
                 if (Math.Abs(dir[i]) < 1e-8f)
                 {
-                    if (origin[i] < min[i] || origin[i] > max[i]) return false;
+                    if (origin[i] <= min[i] || origin[i] >= max[i]) return false;   // a ray along a face grazes it
                     continue;
                 }
                 float t1 = (min[i] - origin[i]) / dir[i], t2 = (max[i] - origin[i]) / dir[i];

@@ -93,6 +93,7 @@ public static class ClashManager
         }
         Pairs.Clear();
         Cooldowns.Clear();
+        foreach (NukeEffect blast in Blasts) blast.Dispose();
         Blasts.Clear();
     }
 

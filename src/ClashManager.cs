@@ -93,7 +93,10 @@ public static class ClashManager
         }
         Pairs.Clear();
         Cooldowns.Clear();
-        foreach (NukeEffect blast in Blasts) blast.Dispose();
+        foreach (NukeEffect blast in Blasts)
+        {
+            blast.Dispose();
+        }
         Blasts.Clear();
     }
 

@@ -54,7 +54,8 @@ namespace ExampleHost
                 FusionLink.Start(options.FusionHost, options.FusionPort);
                 Load(typeof(FusionLink).Assembly);
             }
-            Assembly.Load("AudioImportLib");
+            // AudioImportLib is another mod: loaded when it is installed beside the host.
+            if (File.Exists(Path.Combine(AppContext.BaseDirectory, "AudioImportLib.dll"))) Assembly.Load("AudioImportLib");
             Load(Assembly.Load("AtomicBreathMod"));
             foreach (MelonBase melon in melons) melon.OnInitializeMelon();
             foreach (MelonBase melon in melons) melon.OnLateInitializeMelon();

@@ -438,6 +438,7 @@ public static class CustomAudio
         string path = Path.Combine(Folder, fileName);
         if (!File.Exists(path))
         {
+            MelonLogger.Warning("Atomic Breath could not find " + fileName + " in " + Folder);
             return null;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -122,10 +123,11 @@ namespace AtomicBreathMod.Tests
             Assert.Contains("Registered with LabFusion", await a);
             Assert.Equal(2, Regex.Matches(b, "sound AtomicBeam_Default .* spatial 1").Count);
             MatchCollection status = Regex.Matches(b, @"player health ([\d.-]+)/100 .* chest velocity \(0\.00, 0\.00, ([\d.-]+)\)");
-            float hurt = float.Parse(status[0].Groups[1].Value), pushed = float.Parse(status[0].Groups[2].Value);
+            float F(int i, int group) => float.Parse(status[i].Groups[group].Value, CultureInfo.InvariantCulture);
+            float hurt = F(0, 1), pushed = F(0, 2);
             Assert.InRange(hurt, 65f, 85f);
             Assert.InRange(pushed, 1.5f, 3.1f);
-            Assert.Equal((hurt, 0f), (float.Parse(status[1].Groups[1].Value), float.Parse(status[1].Groups[2].Value)));
+            Assert.Equal((hurt, 0f), (F(1, 1), F(1, 2)));
         }
     }
 }

@@ -10,9 +10,6 @@ namespace AtomicBreathMod.Tests
 {
     public class AttackTests
     {
-        // Output between two status lines; the first part is before the first status.
-        private static string[] Parts(string output) => Regex.Split(output, "(?m)^player health.*$");
-
         private static string CoreLine(string part) =>
             part.Split('\n').SkipWhile(l => !l.Contains("BeamCore at")).Skip(1).FirstOrDefault() ?? "";
 
@@ -22,7 +19,7 @@ namespace AtomicBreathMod.Tests
             string output = HostRun.Run(HostRun.NewFolder(),
                 "key F3; wait 1.9; status; dump AtomicBreathEffect; wait 0.2; status; dump AtomicBreathEffect; wait 3.8; status; " +
                 "wait 0.2; key F3; status; wait 2; key F3; status");
-            string[] parts = Parts(output);
+            string[] parts = HostRun.Parts(output);
 
             Assert.Contains("Charge start: Default", parts[0]);
             Assert.Matches("ParticleSystem playing True", parts[1].Split("Charge at")[1].Split('\n')[1]);
@@ -45,7 +42,7 @@ namespace AtomicBreathMod.Tests
                 script += mode.StartsWith("Style") ? "; menu Atomic Breath/Beam " + mode : "; menu Atomic Breath/Beam Style Default; menu Atomic Breath/Fire From " + mode;
                 script += "; wait 0.1; key F3; wait 0.2; status; dump AtomicBreathEffect; wait 0.6";
             }
-            string[] parts = Parts(HostRun.Run(HostRun.NewFolder(), script));
+            string[] parts = HostRun.Parts(HostRun.Run(HostRun.NewFolder(), script));
 
             // The effects are kept between attacks, so their count only shows each new largest set.
             int[] counts = { 1, 2, 3, 4 };

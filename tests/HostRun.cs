@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,6 +17,9 @@ namespace AtomicBreathMod.Tests
             Directory.CreateDirectory(folder);
             return folder;
         }
+
+        // The output cut at each status line: part i is what came after the i-th status.
+        public static string[] Parts(string output) => Regex.Split(output, "(?m)^player health.*$");
 
         public static string Run(string folder, string script, string arguments = "")
         {

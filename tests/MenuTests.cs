@@ -17,7 +17,7 @@ namespace AtomicBreathMod.Tests
             Assert.Contains("Atomic Breath/Beam/Beam Seconds = 1", output);
             Assert.Contains("Atomic Breath/Color = Purple", output);
             Assert.Contains("Atomic Breath/Beam/Smoke Enabled = False", output);
-            string[] parts = Regex.Split(output, "(?m)^player health.*$");
+            string[] parts = HostRun.Parts(output);
             Assert.DoesNotContain("Beam end", parts[0]);
             Assert.Contains("Beam end", parts[1]);
         }
@@ -43,7 +43,7 @@ namespace AtomicBreathMod.Tests
             string output = HostRun.Run(HostRun.NewFolder(),
                 "menu Atomic Breath/Beam Clash/Spawn Test Opponent Beam; key F3; wait 3; status; menu Atomic Breath/Mod Enabled false; wait 0.1; status; " +
                 "key F3; wait 3; status; menu Atomic Breath/Mod Enabled true; wait 0.1; key F3; wait 3; status");
-            string[] parts = Regex.Split(output, "(?m)^player health.*$");
+            string[] parts = HostRun.Parts(output);
 
             Assert.Contains("AtomicBreathEffect 2", parts[1]);
             Assert.DoesNotContain("AtomicBreathEffect", parts[2]);

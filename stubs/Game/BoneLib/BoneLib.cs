@@ -24,15 +24,14 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        protected Element(string name) { ElementName = name; }
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
     }
 
     public class FunctionElement : Element
     {
         private readonly Action callback;
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) { this.callback = callback; }
+        public FunctionElement(string name, Color color, Action callback) : base(name) { this.callback = callback; }
         public void Invoke() => callback?.Invoke();
     }
 
@@ -41,7 +40,7 @@ namespace BoneLib.BoneMenu
         private readonly Action<float> callback;
 
         public FloatElement(string name, Color color, float startValue, float increment, float min, float max, Action<float> callback)
-            : base(name, color)
+            : base(name)
         {
             Value = startValue;
             Increment = increment;
@@ -66,7 +65,7 @@ namespace BoneLib.BoneMenu
     public class BoolElement : Element
     {
         private readonly Action<bool> callback;
-        public BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name, color) { Value = startValue; this.callback = callback; }
+        public BoolElement(string name, Color color, bool startValue, Action<bool> callback) : base(name) { Value = startValue; this.callback = callback; }
         public bool Value { get; private set; }
         public void SetValue(bool value) { Value = value; callback?.Invoke(value); }
     }
@@ -74,32 +73,31 @@ namespace BoneLib.BoneMenu
     public class EnumElement : Element
     {
         private readonly Action<Enum> callback;
-        public EnumElement(string name, Color color, Enum startValue, Action<Enum> callback) : base(name, color) { Value = startValue; this.callback = callback; }
+        public EnumElement(string name, Color color, Enum startValue, Action<Enum> callback) : base(name) { Value = startValue; this.callback = callback; }
         public Enum Value { get; private set; }
         public void SetValue(Enum value) { Value = value; callback?.Invoke(value); }
     }
 
     public class PageLinkElement : Element
     {
-        public PageLinkElement(Page page) : base(page.Name, page.Color) { LinkedPage = page; }
+        public PageLinkElement(Page page) : base(page.Name) { LinkedPage = page; }
         public Page LinkedPage { get; }
     }
 
     public class Page
     {
-        public static Page Root { get; } = new Page("Root", Color.white);
+        public static Page Root { get; } = new Page("Root");
 
         private readonly List<Element> elements = new List<Element>();
 
-        public Page(string name, Color color) { Name = name; Color = color; }
+        public Page(string name) { Name = name; }
 
         public string Name { get; }
-        public Color Color { get; }
         public IReadOnlyList<Element> Elements => elements;
 
         private T Add<T>(T element) where T : Element { elements.Add(element); return element; }
 
-        public Page CreatePage(string name, Color color) => Add(new PageLinkElement(new Page(name, color))).LinkedPage;
+        public Page CreatePage(string name, Color color) => Add(new PageLinkElement(new Page(name))).LinkedPage;
         public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
         public FloatElement CreateFloat(string name, Color color, float startingValue, float increment, float minValue, float maxValue, Action<float> callback) =>
             Add(new FloatElement(name, color, startingValue, increment, minValue, maxValue, callback));

@@ -22,7 +22,6 @@ namespace LabFusion.Network.Serialization
 
     public interface INetSerializer
     {
-        bool IsReader { get; }
         void SerializeValue(ref byte value);
         void SerializeValue(ref float value);
         void SerializeValue(ref bool value);
@@ -33,7 +32,6 @@ namespace LabFusion.Network.Serialization
         private readonly MemoryStream stream = new MemoryStream();
         private readonly BinaryWriter writer;
         public NetWriter() { writer = new BinaryWriter(stream); }
-        public bool IsReader => false;
         public void SerializeValue(ref byte value) => writer.Write(value);
         public void SerializeValue(ref float value) => writer.Write(value);
         public void SerializeValue(ref bool value) => writer.Write(value);
@@ -44,7 +42,6 @@ namespace LabFusion.Network.Serialization
     {
         private readonly BinaryReader reader;
         public NetReader(byte[] bytes) { reader = new BinaryReader(new MemoryStream(bytes)); }
-        public bool IsReader => true;
         public void SerializeValue(ref byte value) => value = reader.ReadByte();
         public void SerializeValue(ref float value) => value = reader.ReadSingle();
         public void SerializeValue(ref bool value) => value = reader.ReadBoolean();

@@ -73,7 +73,6 @@ namespace MelonLoader
     {
         public static void Msg(string text) => Console.WriteLine("[MelonLoader] " + text);
         public static void Warning(string text) => Console.WriteLine("[MelonLoader] [WARNING] " + text);
-        public static void Error(string text) => Console.WriteLine("[MelonLoader] [ERROR] " + text);
 
         public class Instance
         {
@@ -81,7 +80,6 @@ namespace MelonLoader
             public Instance(string name) { this.name = name; }
             public void Msg(string text) => Console.WriteLine("[" + name + "] " + text);
             public void Warning(string text) => Console.WriteLine("[" + name + "] [WARNING] " + text);
-            public void Error(string text) => Console.WriteLine("[" + name + "] [ERROR] " + text);
         }
     }
 
@@ -96,7 +94,7 @@ namespace MelonLoader
         {
             MelonPreferences_Category category = Categories.FirstOrDefault(c => c.Identifier == identifier);
             if (category != null) return category;
-            category = new MelonPreferences_Category(identifier, displayName ?? identifier);
+            category = new MelonPreferences_Category(identifier);
             Categories.Add(category);
             return category;
         }
@@ -149,14 +147,13 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null)
         {
-            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T>(identifier, default_value, display_name ?? identifier);
+            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T>(identifier, default_value);
             string text = MelonPreferences.SavedText(Identifier, identifier);
             if (text != null) entry.FromText(text);
             Entries.Add(entry);
@@ -167,23 +164,19 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
         internal abstract string ToText();
         internal abstract void FromText(string text);
     }
 
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(string identifier, T defaultValue, string displayName)
+        internal MelonPreferences_Entry(string identifier, T defaultValue)
         {
             Identifier = identifier;
-            DisplayName = displayName;
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal override string ToText()
         {

@@ -83,7 +83,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public GameObject gameObject => this;
-        public int layer { get; set; }
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { activeSelf_ = value; }
@@ -106,7 +105,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault(c => !(c is Object o) || o);
-        public T GetComponentInChildren<T>() where T : class => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T GetComponentInParent<T>() where T : class
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -155,7 +153,6 @@ namespace UnityEngine
         public override string name { get => owner.name; set => owner.name = value; }
 
         public T GetComponent<T>() where T : class => owner.GetComponent<T>();
-        public T GetComponentInChildren<T>() where T : class => owner.GetComponentInChildren<T>();
         public T GetComponentInParent<T>() where T : class => owner.GetComponentInParent<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : class =>
             owner.GetComponentsInChildren<T>(includeInactive);
@@ -170,7 +167,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -232,7 +228,6 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -240,8 +235,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
     }
 
     public static class Time

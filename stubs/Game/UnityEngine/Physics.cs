@@ -70,7 +70,6 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 worldCenterOfMass => transform.position;

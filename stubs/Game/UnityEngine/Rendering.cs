@@ -15,7 +15,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
     public enum LineAlignment { View = 0, TransformZ = 1 }
@@ -42,24 +41,17 @@ namespace UnityEngine
         public Material(Material source)
         {
             shader = source.shader;
-            renderQueue = source.renderQueue;
             foreach (KeyValuePair<string, object> pair in source.properties) properties[pair.Key] = pair.Value;
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         // A property exists once it has been given a value.
         public bool HasProperty(string property) => properties.ContainsKey(property);
         public void SetColor(string property, Color value) => properties[property] = value;
         public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : Color.clear;
-        public void SetFloat(string property, float value) => properties[property] = value;
-        public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0f;
-        public void SetInt(string property, int value) => properties[property] = (float)value;
-        public void SetTexture(string property, Texture value) => properties[property] = value;
-        public Texture GetTexture(string property) => properties.TryGetValue(property, out object v) ? v as Texture : null;
 
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Texture mainTexture { get => properties.TryGetValue("_MainTex", out object v) ? v as Texture : null; set => properties["_MainTex"] = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Vector2 mainTextureOffset { get; set; }
     }
@@ -69,7 +61,6 @@ namespace UnityEngine
         public int width { get; protected set; }
         public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -100,7 +91,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void Apply() { }
     }
 
@@ -163,7 +153,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class LineRenderer : Renderer
@@ -253,7 +242,6 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
-        public float minParticleSize { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
     }
 
@@ -287,7 +275,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime { get; }
 
         public bool isPlaying => playing;
-        public bool isEmitting => playing;
         // Particles handed to Emit since the system was made.
         public int particlesEmitted { get; private set; }
 
@@ -335,14 +322,10 @@ namespace UnityEngine
             public float startSize { get; set; }
             public float startLifetime { get; set; }
             public Color startColor { get; set; }
-            public float rotation { get; set; }
-            public float angularVelocity { get; set; }
-            public bool applyShapeToPosition { get; set; }
         }
 
         public class MainModule
         {
-            public float duration { get; set; } = 5f;
             public bool loop { get; set; } = true;
             public bool playOnAwake { get; set; } = true;
             public MinMaxCurve startLifetime { get; set; } = 5f;

@@ -150,9 +150,9 @@ public class BiteAttack
         // Hit it the moment it is caught.
         Combat.SendAttack(target, mouth, aim, BreathSettings.BiteDamage.Value);
 
-        // FindTarget already drops props with no body, but kinematic and mass are only checked
-        // here. A heavy or kinematic prop can win the search and still only be chomped. Its damage
-        // has been sent either way.
+        // FindTarget already drops props with no body or a kinematic body, but mass is only
+        // checked here. A heavy prop can win the search and still only be chomped. Its damage has
+        // been sent either way.
         if (heldBody == null || heldBody.isKinematic || heldBody.mass > BreathSettings.BiteMaxMass.Value)
         {
             heldBody = null;
@@ -354,24 +354,13 @@ public class BiteAttack
         local.Starts[0] = mouth;
         local.Ends[0] = mouth + aim * HoldSegmentLength;
 
-        // With auto fling off, the jaws let go when the timer runs out and drop what is in them.
+        // With auto fling off, the hold lasts past the timer until RequestFling or ForceRelease.
+        // The timer just keeps going negative.
         bool autoFling = BreathSettings.BiteAutoFling.Value && stageTimer <= 0f;
 
         if (flingRequested || autoFling)
         {
             Fling(head, local, mouth);
-        }
-        else if (stageTimer <= 0f)
-        {
-            // Dropped, not thrown: the drag's speed is taken off. The release clears the hold and
-            // skips the cooldown, so Finish sets it again.
-            if (heldBody != null)
-            {
-                heldBody.velocity = Vector3.zero;
-            }
-
-            ForceRelease(local);
-            Finish(local);
         }
     }
 
@@ -645,7 +634,7 @@ public class BiteAttack
             }
             else
             {
-                if (Combat.IsPlayerBody(body) || body == null)
+                if (Combat.IsPlayerBody(body) || body == null || body.isKinematic)
                 {
                     continue;
                 }

@@ -37,19 +37,21 @@ namespace AtomicBreathMod.Tests
         }
 
         [Fact]
-        public void TheTriggerFlingsAtOnceAndWithoutAutoFlingTheHoldEndsInADrop()
+        public void TheTriggerFlingsAtOnceAndWithoutAutoFlingTheHoldLastsUntilIt()
         {
             string[] parts = Run(Bite + "prop Box 0 1.6 2.5 20; key F3; wait 0.5; press B; wait 0.1; press B; status; "
                 + "menu Atomic Breath/Bite/Fling Automatically When Hold Ends off; move 0 0 30; prop Drop 0 1.6 32.5 20; "
-                + "wait 1; key F3; wait 3.5; status");
+                + "wait 1; key F3; wait 3.5; status; press B; wait 0.1; press B; status");
 
             Assert.Contains("Box took 40", parts[0]);
             Assert.EndsWith("velocity (0.00, 11.49, 25.53)", Prop(parts[1], "Box").TrimEnd());
 
             Assert.Contains("Drop took 60", parts[1]);
             Assert.DoesNotContain("Drop took 40", parts[1]);
-            Assert.InRange(Regex.Matches(parts[1], "Drop took 10").Count, 8, 10);
-            Assert.Matches(@"at \(-?\d\.\d\d, 1\.\d\d, 30\.95\) velocity \(0\.00, 0\.00, 0\.00\)", Prop(parts[2], "Drop"));
+            Assert.InRange(Regex.Matches(parts[1], "Drop took 10").Count, 13, 14);
+            Assert.Matches(@"at \(-?\d\.\d\d, 1\.\d\d, 30\.95\)", Prop(parts[2], "Drop"));
+            Assert.Contains("Drop took 40", parts[2]);
+            Assert.EndsWith("velocity (0.00, 11.49, 25.53)", Prop(parts[3], "Drop").TrimEnd());
         }
 
         [Fact]
@@ -90,15 +92,16 @@ namespace AtomicBreathMod.Tests
         }
 
         [Fact]
-        public void AKinematicPropIsOnlyChompedAndTheNextBiteWaitsTheCooldown()
+        public void AKinematicPropIsMissedAndTheNextBiteWaitsTheCooldown()
         {
             string[] parts = Run(Bite + "menu Atomic Breath/Bite/Bite Cooldown Seconds 2; prop Kin 0 1.6 2.5 0; "
                 + "key F3; wait 2; key F3; status; wait 0.5; key F3; status");
 
-            Assert.Single(Regex.Matches(parts[0], "Kin took 60"));
-            Assert.DoesNotContain("Kin took 10", parts[0]);
-            Assert.Contains("Kin health 40 at (0.00, 1.60, 2.50)", parts[1]);
-            Assert.Contains("Kin took 60", parts[1]);
+            Assert.Single(Regex.Matches(parts[0], "Bite: missed"));
+            Assert.DoesNotContain("took", parts[0]);
+            Assert.Contains("Kin health 100 at (0.00, 1.60, 2.50)", parts[1]);
+            Assert.Contains("sound BiteSnap", parts[1]);
+            Assert.Contains("Bite: missed", parts[1]);
         }
 
         [Fact]

@@ -1425,6 +1425,13 @@ namespace AtomicBreathMod
             // back to world forward.
             if (flat.sqrMagnitude < MinDirectionSqrMagnitude) flat = Vector3.forward;
 
+            // A second press ends the running dummy before the new one is made.
+            if (dummy != null)
+            {
+                dummy.ForceOff();
+                dummy.Dispose();
+            }
+
             dummy = new BeamActor
             {
                 Id = DummyId,

@@ -28,6 +28,16 @@ namespace AtomicBreathMod.Tests
         }
 
         [Fact]
+        public void ASecondTestOpponentEndsTheFirstAndTheLastEndsAfterItsFortySeconds()
+        {
+            const string Spawn = "menu Atomic Breath/Beam Clash/Spawn Test Opponent Beam; ";
+            string[] parts = HostRun.Parts(HostRun.Run(HostRun.NewFolder(), Spawn + "wait 1; " + Spawn + "wait 1; status; wait 40; status"));
+
+            Assert.Contains("roots: Floor 1, PlayerRig 1, AtomicBreathEffect 1, AtomicAura 1\n", parts[1]);
+            Assert.Contains("roots: Floor 1, PlayerRig 1\n", parts[2]);
+        }
+
+        [Fact]
         public void OnlyTwoFiringBeamsHeadOnOnOneLineWithinReachClash()
         {
             Setup(0f);

@@ -484,6 +484,8 @@ public class RadiationZone
         shape.radius = radius;
         shape.radiusThickness = 1f;
 
+        // Started once here; Update only sets the rate.
+        Visuals.SetPlaying(system, true);
         return system;
     }
 

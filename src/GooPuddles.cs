@@ -74,6 +74,11 @@ public static class GooPuddles
         public Material GooMaterial;
         public ParticleSystem Steam;
         public Vector3 Center;
+        /// <summary>
+        /// The stream's end that made the puddle. Touches join by it, not by Center, because the
+        /// probe can land beside a body that the stream hit.
+        /// </summary>
+        public Vector3 End;
         public Vector3 Normal;
         public Vector3 Stretch;
         public float BaseSize;
@@ -108,7 +113,7 @@ public static class GooPuddles
         // reject a puddle that was evicted, expired or destroyed.
         if (lastPuddles.TryGetValue(emitterKey, out Puddle last) &&
             last.Root != null && puddles.Contains(last) &&
-            (last.Center - end).sqrMagnitude < minSpacing * minSpacing * Mathf.Max(1f, last.Size / last.BaseSize))
+            (last.End - end).sqrMagnitude < minSpacing * minSpacing * Mathf.Max(1f, last.Size / last.BaseSize))
         {
             // Still landing close by: the new shot joins this puddle.
             last.Size = Mathf.Min(last.BaseSize * MaxGrowFactor, last.Size + GrowPerTouch * last.BaseSize);
@@ -130,7 +135,9 @@ public static class GooPuddles
 
         // With widthScale 1: 2.4 × 1.2 = 2.88, then randomised to between about 2.45 and 3.46.
         float size = BaseSize * (0.7f + 0.5f * widthScale) * Random.Range(0.85f, 1.2f);
-        lastPuddles[emitterKey] = Spawn(point, normal, size, damagesNpcs);
+        Puddle puddle = Spawn(point, normal, size, damagesNpcs);
+        puddle.End = end;
+        lastPuddles[emitterKey] = puddle;
     }
 
     public static void Update(float time)

@@ -120,6 +120,18 @@ namespace AtomicBreathMod.Tests
             Assert.True(Heights("look 0 -1 0.05; ").Max() < 0.05f, "through the player to the floor");
         }
 
+        // The stream lands on the NPC, which the probe skips: its puddle lies on the floor beside it, and later touches still join it.
+        [Fact]
+        public void GooLandingOnAnNpcJoinsOnePuddleThatBurnsAtItsOwnRate()
+        {
+            string[] s = Statuses(HostRun.Run(HostRun.NewFolder(), Goo
+                + "menu Atomic Breath/Man In The Suit/Goo Reach (Meters) 5; menu Atomic Breath/Damage/Damage Per Second 0; menu Atomic Breath/Damage/Push Force 0; "
+                + "menu Atomic Breath/Man In The Suit/Goo Burn Damage To NPCs (/s) 100; npc Target 0 0 4.3; key F3; wait 1.5; status; wait 1; status"));
+
+            Assert.Matches(@"GooSplat 1\n", s[1]);
+            Assert.InRange(Health(s[1], "Target") - Health(s[2], "Target"), 50f, 100f);
+        }
+
         // The heights of the stream's end and of the first puddle.
         static float[] Heights(string setup)
         {

@@ -34,7 +34,6 @@ namespace AtomicBreathMod
         private const string TintProperty = "_TintColor";
         private const string ColorProperty = "_Color";
 
-        // Particles that outlive their system's move stay where they were born.
         private const float GrowStartScale = 0.45f;
 
         private static Texture2D dotTexture;
@@ -81,6 +80,7 @@ namespace AtomicBreathMod
             main.startSize = new ParticleSystem.MinMaxCurve(spec.MinSize, spec.MaxSize);
             main.startColor = spec.StartColor;
             main.gravityModifier = spec.Gravity;
+            // Particles that outlive their system's move stay where they were born.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             if (spec.MaxParticles > 0)
                 main.maxParticles = spec.MaxParticles;

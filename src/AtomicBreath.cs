@@ -638,6 +638,7 @@ public class FalloutEffect
     private readonly ParticleSystem haze;
     private readonly ParticleSystem ash;
     private readonly ParticleSystem rain;
+    private readonly Material rainMaterial;
     private readonly ParticleSystem fire;
     private readonly ParticleSystem embers;
     private readonly Light fireLight;
@@ -699,7 +700,8 @@ public class FalloutEffect
                 MaxParticles = 1500
             },
             new[] { SootStart, SootEnd },
-            0.15f);
+            0.15f,
+            emitUpward: true);
 
         ParticleFx.AddSpin(soot, SootSpin);
 
@@ -730,7 +732,8 @@ public class FalloutEffect
                 MaxParticles = 1200
             },
             new[] { HazeStart, HazeEnd },
-            0.2f);
+            0.2f,
+            emitUpward: true);
 
         ParticleFx.AddSpin(haze, SootSpin);
         ParticleFx.AddTurbulence(haze, 0.72f, 0.16f, EmberFrequency);
@@ -776,7 +779,7 @@ public class FalloutEffect
             dropHeight,
             radius * RainRadiusFactor,
             // Always the streak texture, whatever the shared style is on.
-            MeshFx.NewAlpha(MeshFx.StreakTexture),
+            rainMaterial = MeshFx.NewAlpha(MeshFx.StreakTexture),
             new SystemSpec
             {
                 MinSize = RainMinSize,
@@ -962,6 +965,9 @@ public class FalloutEffect
             // Destroying the root removes every anchor, particle system and the light with it.
             UnityEngine.Object.Destroy(root);
         }
+
+        // The rain's own material is not freed with the root.
+        UnityEngine.Object.Destroy(rainMaterial);
     }
 
     // Ramps a layer in from nothing and fades the whole stack out near the end.

@@ -1,3 +1,4 @@
+using System.Linq;
 using BoneLib;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
@@ -107,6 +108,25 @@ namespace AtomicBreathMod.Tests
                 nuke.Dispose();
                 Object.DestroyImmediate(rig.gameObject);
                 foreach (ImpactProperties npc in npcs) Object.DestroyImmediate(npc.gameObject);
+            }
+        }
+
+        [Fact]
+        public void FalloutSmokeAndFireRiseWhileAshAndRainFall()
+        {
+            NukeSettings(everything: true, launchPlayer: true);
+            BreathSettings.FalloutFiresEnabled.Value = true;
+            FalloutEffect fallout = new FalloutEffect(new Vector3(3400f, 0f, 0f), 20f, 100f, 1f);
+            try
+            {
+                GameObject root = GameObject.RootObjects.Last(g => g.name == "AtomicFallout");
+                string[] rising = { "SootCloud", "SootHaze", "GroundFire", "GroundEmbers" };
+                foreach (ParticleSystem system in root.GetComponentsInChildren<ParticleSystem>(true))
+                    Assert.True(system.transform.forward.y > 0f == rising.Contains(system.name), system.name + " faces " + system.transform.forward);
+            }
+            finally
+            {
+                fallout.Dispose();
             }
         }
 

@@ -16,7 +16,8 @@ namespace AtomicBreathMod;
 public static class BiteAudio
 {
     /// <summary>
-    /// At this rate the clips hold 15435, 5512, 52920 and 24255 samples.
+    /// At this rate the clips hold 15435, 5512, 52920 and 24255 samples; the looped growl keeps
+    /// 51156 once its joined tail is dropped.
     /// </summary>
     const int Rate = 22050;
 
@@ -307,7 +308,7 @@ public static class BiteAudio
 
         // Over 2.4 s the 5.5, 13 and 11 Hz cycles do not finish whole (13.2, 31.2 and 26.4). The
         // raw ends would not meet, so they are joined here before looping.
-        BreathAudio.MakeSeamless(data);
+        BreathAudio.MakeSeamless(ref data);
 
         return BreathAudio.MakeClip("BiteGrowl", data);
     }

@@ -639,7 +639,7 @@ public class BreathAudio
             data[i] = Mathf.Clamp(sample * 1.2f, -1f, 1f);
         }
 
-        MakeSeamless(data);
+        MakeSeamless(ref data);
         return MakeClip("AtomicBeam_" + style, data);
     }
 
@@ -808,7 +808,7 @@ public class BreathAudio
             data[i] = Mathf.Clamp((white - noiseState) * 0.18f + cascade * 0.45f, -1f, 1f);
         }
 
-        MakeSeamless(data);
+        MakeSeamless(ref data);
         return MakeClip("AtomicBlackRain", data);
     }
 
@@ -840,7 +840,7 @@ public class BreathAudio
             data[i] = Mathf.Clamp(clickEnv * Mathf.Sin(phase) + hiss, -1f, 1f);
         }
 
-        MakeSeamless(data);
+        MakeSeamless(ref data);
         return MakeClip("AtomicGeiger", data);
     }
 
@@ -871,7 +871,7 @@ public class BreathAudio
             pop *= 1f - 220f / SampleRate; // each flare damps within a few ms
             data[i] = Mathf.Clamp((crackle * 3.5f + roar * 0.9f + gas * 0.8f) * breath, -1f, 1f);
         }
-        MakeSeamless(data);
+        MakeSeamless(ref data);
         return MakeClip("AtomicFire", data);
     }
 
@@ -955,7 +955,7 @@ public class BreathAudio
             float flutter = 0.8f + 0.2f * Mathf.Sin(TwoPi * 11f * t);
             data[i] = Mathf.Clamp((growl * 0.3f + body * 3.5f + (noise - spark) * 0.25f + pop * 0.5f) * flutter, -1f, 1f);
         }
-        MakeSeamless(data);
+        MakeSeamless(ref data);
         return MakeClip("AtomicClash", data);
     }
 
@@ -967,10 +967,12 @@ public class BreathAudio
     /// <summary>
     /// Crossfades in place: the first fade samples blend from the values at Length - fade toward
     /// their own values by the end of the window. The fade is the smaller of a quarter of the clip
-    /// and 0.08 s; for the 2.5 s beam clip that is min(13781, 1764) = 1764 samples. Arrays shorter
-    /// than four samples get a zero-length fade and are left unchanged.
+    /// and 0.08 s; for the 2.5 s beam clip that is min(13781, 1764) = 1764 samples. The head now
+    /// holds those last fade samples, so they are dropped and the loop runs from the kept end
+    /// straight into the head. Arrays shorter than four samples get a zero-length fade and are left
+    /// unchanged.
     /// </summary>
-    internal static void MakeSeamless(float[] data)
+    internal static void MakeSeamless(ref float[] data)
     {
         // crossfade the tail into the head so loops wrap without a pop
         var fade = Mathf.Min(data.Length / 4, (int)(SampleRate * 0.08f));
@@ -980,6 +982,7 @@ public class BreathAudio
             int tail = data.Length - fade + i;
             data[i] = data[i] * w + data[tail] * (1f - w);
         }
+        System.Array.Resize(ref data, data.Length - fade);
     }
 
     internal static AudioClip MakeClip(string name, float[] data)

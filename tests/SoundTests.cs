@@ -23,17 +23,28 @@ namespace AtomicBreathMod.Tests
 
             // The charge is pitched to fill 1.5 s with its 3 s ramp; the local beam is 2D.
             Assert.Contains("sound AtomicCharge samples 66150 volume 0.5 pitch 2 loop False spatial 0\n", output);
-            Assert.Contains("sound AtomicBeam_Default samples 55125 volume 0.25 pitch 2 loop True spatial 0\n", output);
+            Assert.Contains("sound AtomicBeam_Default samples 53361 volume 0.25 pitch 2 loop True spatial 0\n", output);
             Assert.Contains("sound AtomicBoom samples 264600 volume 0.5 pitch 1 loop False spatial 0.85\n", output);
             Assert.DoesNotContain("\nsound ", output.Substring(output.LastIndexOf("roots:", StringComparison.Ordinal)));
-            var seconds = new (string Name, float Seconds)[] { ("AtomicCharge", 3f), ("AtomicBeam_Default", 2.5f), ("AtomicBoom", 12f),
-                ("AtomicShockwave", 4f), ("AtomicBlackRain", 4f), ("AtomicGeiger", 3f), ("BiteChomp", 0.7f), ("BiteGrowl", 2.4f), ("BiteFling", 1.1f) };
+            // A looped clip drops the 0.08 s tail that its head was blended from.
+            var seconds = new (string Name, float Seconds)[] { ("AtomicCharge", 3f), ("AtomicBeam_Default", 2.42f), ("AtomicBoom", 12f),
+                ("AtomicShockwave", 4f), ("AtomicBlackRain", 3.92f), ("AtomicGeiger", 2.92f), ("BiteChomp", 0.7f), ("BiteGrowl", 2.32f), ("BiteFling", 1.1f) };
             foreach (var (name, length) in seconds)
             {
                 short[] data = Samples(Path.Combine(folder, "wav", name + ".wav"));
-                Assert.Equal((int)(22050 * length), data.Length);
+                Assert.Equal((int)Math.Round(22050 * length), data.Length);
                 Assert.True(data.Max(s => Math.Abs((int)s)) > 3000, name + " is silent");
             }
+        }
+
+        [Fact]
+        public void ALoopedClipRunsFromItsEndStraightIntoItsHead()
+        {
+            // A tone whose cycles do not fit the second whole: the wrap steps no further than any two neighbours.
+            float[] data = Enumerable.Range(0, 22050).Select(i => (float)Math.Sin(2 * Math.PI * i / 100.3)).ToArray();
+            BreathAudio.MakeSeamless(ref data);
+            float step = Enumerable.Range(1, data.Length - 1).Max(i => Math.Abs(data[i] - data[i - 1]));
+            Assert.InRange(Math.Abs(data[0] - data[^1]), 0f, step);
         }
 
         [Fact]
@@ -55,7 +66,7 @@ namespace AtomicBreathMod.Tests
 
             string[] fires = output.Split("player health").Skip(1).ToArray();
             Assert.Contains("sound AtomicCharge samples 66150", fires[0]);
-            Assert.Contains("sound AtomicBeam_Default samples 55125", fires[0]);
+            Assert.Contains("sound AtomicBeam_Default samples 53361", fires[0]);
             Assert.Contains("sound alpha samples 11025", fires[1]);
             Assert.Contains("sound beta samples 4410", fires[2]);
             Assert.Contains("sound alpha samples 11025", fires[3]);
@@ -84,7 +95,7 @@ namespace AtomicBreathMod.Tests
             process.WaitForExit();
 
             Assert.Single(Regex.Matches(output, "AudioImportLib not found, custom sounds are unavailable"));
-            Assert.Equal(2, Regex.Matches(output, "sound AtomicBeam_Default samples 55125").Count);
+            Assert.Equal(2, Regex.Matches(output, "sound AtomicBeam_Default samples 53361").Count);
         }
 
         [Fact]

@@ -60,7 +60,11 @@ namespace AtomicBreathMod
                     {
                         Combat.DamageLocalPlayer(packet.Damage);
                     }
-                    Release();
+                    // Another player's fling leaves the biter's hold in place.
+                    if (biter == packet.Sender)
+                    {
+                        Release();
+                    }
                     break;
                 // stop
                 case 0:

@@ -252,6 +252,11 @@ public static class ClashManager
                 // without a result the clash ends in an explosion.
                 Resolve(key, pair, ExplosionWinner, pair.Point);
             }
+            // An explosion has ended the pair and destroyed its effect.
+            if (!Pairs.ContainsKey(key))
+            {
+                return;
+            }
         }
         else
         {

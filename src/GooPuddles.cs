@@ -151,8 +151,9 @@ public static class GooPuddles
             if (puddle.Root == null)
             {
                 // A level change can tear down our child objects while the sweep
-                // list still holds the puddle. Drop the stale record instead of
-                // calling Destroy on a dead pointer.
+                // list still holds the puddle. Drop the stale record and free its own
+                // material; Remove skips the dead root instead of calling Destroy on it.
+                Remove(puddle);
                 puddles.RemoveAt(i);
                 continue;
             }

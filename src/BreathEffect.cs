@@ -243,7 +243,8 @@ namespace AtomicBreathMod
                     ShapeRadius = 0.95f, MaxScreenSize = 0.04f });
             // Emits from the outer 15% of the sphere. With the negative speeds, particles start
             // near the shell and travel inward.
-            chargeParticles.shape.radiusThickness = HeatBrightenAmount;
+            var chargeParticlesShape = chargeParticles.shape;
+            chargeParticlesShape.radiusThickness = HeatBrightenAmount;
 
             chargeOrb = Visuals.CreateSystem(root.transform, "ChargeOrb", Visuals.GlowMaterial,
                 new SystemSpec { MinSize = MuzzleRingCycleSeconds, MaxSize = 0.35f, Lifetime = WiggleAmount,
@@ -435,7 +436,8 @@ namespace AtomicBreathMod
             auraRoot.transform.position = position;
             // Stops the system rather than emitting at near-zero levels.
             Visuals.SetPlaying(auraParticles, level > 0.01f);
-            auraParticles.emission.rateOverTime = level * strength * AuraMaxRate;
+            var auraParticlesEmission = auraParticles.emission;
+            auraParticlesEmission.rateOverTime = level * strength * AuraMaxRate;
             float flicker = 0.9f + 0.1f * Mathf.Sin(Time.time * 14f);
             // Light rises with the square of level: level 0.5 at strength 1 gives 9 × 0.25 = 2.25,
             // times a flicker between 0.8 and 1.0. Range grows from 2 m to 7 m at full level and
@@ -470,7 +472,8 @@ namespace AtomicBreathMod
                 Visuals.SetPlaying(chargeParticles, false);
                 Visuals.SetPlaying(chargeOrb, false);
                 Visuals.SetPlaying(gooDrips, true);
-                gooDrips.emission.rateOverTime = GooDripRate * (0.3f + JetFireScroll * level);
+                var gooDripsEmission = gooDrips.emission;
+                gooDripsEmission.rateOverTime = GooDripRate * (0.3f + JetFireScroll * level);
                 mouthLight.intensity = 0f;
                 return;
             }
@@ -481,9 +484,11 @@ namespace AtomicBreathMod
             // particle is 80% of that.
             float size = ChargeOrbBaseSize * (0.35f + 1.6f * level) * wobble;
             main.startSize = new ParticleSystem.MinMaxCurve(size * 0.8f, size);
-            chargeParticles.emission.rateOverTime = Mathf.Lerp(ChargeMinRate, ChargeMaxRate, level);
+            var chargeParticlesEmission = chargeParticles.emission;
+            chargeParticlesEmission.rateOverTime = Mathf.Lerp(ChargeMinRate, ChargeMaxRate, level);
             // Negative speeds pull particles inward. At level 1 they move at 2.6 to 4.4 m/s.
-            chargeParticles.main.startSpeed = new ParticleSystem.MinMaxCurve(-1.9f - 2.5f * level, -1.1f - JetFireScroll * level);
+            var chargeParticlesMain = chargeParticles.main;
+            chargeParticlesMain.startSpeed = new ParticleSystem.MinMaxCurve(-1.9f - 2.5f * level, -1.1f - JetFireScroll * level);
             // Intensity is 2 at level 0 and about 14 at level 1 (adds 12 × level² × wobble). Range
             // goes from 4 m to 10 m.
             mouthLight.intensity = 2f + JetSmokeMinSpeed * level * level * wobble;
@@ -500,7 +505,8 @@ namespace AtomicBreathMod
                 // Wisps fly at 70 m/s, so this lifetime makes them die near the far end, e.g. 0.5
                 // s for a 35 m beam. It is fixed when firing starts; UpdateBeam doesn't change it
                 // as the length changes.
-                beamWisps.main.startLifetime = beamLength / BeamParticleSpeed;
+                var beamWispsMain = beamWisps.main;
+                beamWispsMain.startLifetime = beamLength / BeamParticleSpeed;
                 nextDecalTime = 0f;
             }
             Visuals.SetPlaying(beamWisps, active);
@@ -583,8 +589,9 @@ namespace AtomicBreathMod
             Visuals.SetPlaying(gooSplash, strand);
             Visuals.SetPlaying(gooDrips, strand);
             // While firing, drips use a fixed 30/s instead of the charge rate.
+            var gooDripsEmission = gooDrips.emission;
             if (strand)
-                gooDrips.emission.rateOverTime = GooFiringDripRate;
+                gooDripsEmission.rateOverTime = GooFiringDripRate;
             if (goo)
             {
                 mouthLight.intensity = 0f;
@@ -654,8 +661,10 @@ namespace AtomicBreathMod
             Vector3 splashNormal = (Vector3.up - normal).normalized;
             gooSplash.transform.position = end;
             gooSplash.transform.rotation = Quaternion.LookRotation(splashNormal);
-            gooSplash.emission.rateOverTime = GooSplashRate * Mathf.Max(0.3f, intensity) * widen;
-            gooSplash.main.startSize = new ParticleSystem.MinMaxCurve(0.08f * widen, 0.24f * widen);
+            var gooSplashEmission = gooSplash.emission;
+            gooSplashEmission.rateOverTime = GooSplashRate * Mathf.Max(0.3f, intensity) * widen;
+            var gooSplashMain = gooSplash.main;
+            gooSplashMain.startSize = new ParticleSystem.MinMaxCurve(0.08f * widen, 0.24f * widen);
             mouthLight.intensity = 0f;
             impactLight.intensity = 0f;
             // Shares nextDecalTime with the beam. SetFiring zeroes it, so the first frame places a
@@ -719,15 +728,21 @@ namespace AtomicBreathMod
             if (!IsValid)
                 return;
             flameJetLevel = Mathf.Clamp01(amount);
-            flameJet.emission.rateOverTime = JetFireRate * flameJetLevel;
-            flameJetSmoke.emission.rateOverTime = JetSmokeRate * flameJetLevel;
+            var flameJetEmission = flameJet.emission;
+            flameJetEmission.rateOverTime = JetFireRate * flameJetLevel;
+            var flameJetSmokeEmission = flameJetSmoke.emission;
+            flameJetSmokeEmission.rateOverTime = JetSmokeRate * flameJetLevel;
             if (flameJetLevel <= 0.001f)
                 return;
             float scale = Mathf.Max(JetMinWidthScale, widthScale);
-            flameJet.main.startSize = new ParticleSystem.MinMaxCurve(JetFireMinSize * scale, JetFireMaxSize * scale);
-            flameJet.shape.radius = JetFireNozzleRadius * scale;
-            flameJetSmoke.main.startSize = new ParticleSystem.MinMaxCurve(JetSmokeMinSize * scale, JetSmokeMaxSize * scale);
-            flameJetSmoke.shape.radius = JetSmokeNozzleRadius * scale;
+            var flameJetMain = flameJet.main;
+            flameJetMain.startSize = new ParticleSystem.MinMaxCurve(JetFireMinSize * scale, JetFireMaxSize * scale);
+            var flameJetShape = flameJet.shape;
+            flameJetShape.radius = JetFireNozzleRadius * scale;
+            var flameJetSmokeMain = flameJetSmoke.main;
+            flameJetSmokeMain.startSize = new ParticleSystem.MinMaxCurve(JetSmokeMinSize * scale, JetSmokeMaxSize * scale);
+            var flameJetSmokeShape = flameJetSmoke.shape;
+            flameJetSmokeShape.radius = JetSmokeNozzleRadius * scale;
         }
 
         public void SetSmoke(bool active)
@@ -814,24 +829,34 @@ namespace AtomicBreathMod
             // Core alpha ignores the glow setting and is capped at 1.
             SetBeamLayer(coreLine, CoreBeamWidth, widthScale * brighten, coreNow, Mathf.Min(1f, intensity * glowPulse), 0.8f, pulse);
 
-            beamWisps.shape.radius = 0.1f * widthScale;
+            var beamWispsShape = beamWisps.shape;
+            beamWispsShape.radius = 0.1f * widthScale;
             // The box spans the beam from end to end and is at least 0.5 m long.
-            beamEmbers.shape.scale = new Vector3(0.7f * widthScale, Mathf.Max(0.5f, beamLength), 0.7f * widthScale);
+            var beamEmbersShape = beamEmbers.shape;
+            beamEmbersShape.scale = new Vector3(0.7f * widthScale, Mathf.Max(0.5f, beamLength), 0.7f * widthScale);
             beamEmbers.transform.localPosition = new Vector3(0f, 0f, beamLength * 0.5f);
             // 4 per metre times the width (floored at 0.5), capped at 420. A 30 m beam at width 1
             // gives 120/s; the cap is reached at 105 m.
-            beamEmbers.emission.rateOverTime = simple ? 0f : Mathf.Min(EmberMaxRate, beamLength * EmberRatePerMeter * Mathf.Max(0.5f, widthScale));
-            muzzleFlare.main.startSize = new ParticleSystem.MinMaxCurve(MuzzleRingMaxRadius * widthScale * glow, HeatWiggleBoost * widthScale * glow);
+            var beamEmbersEmission = beamEmbers.emission;
+            beamEmbersEmission.rateOverTime = simple ? 0f : Mathf.Min(EmberMaxRate, beamLength * EmberRatePerMeter * Mathf.Max(0.5f, widthScale));
+            var muzzleFlareMain = muzzleFlare.main;
+            muzzleFlareMain.startSize = new ParticleSystem.MinMaxCurve(MuzzleRingMaxRadius * widthScale * glow, HeatWiggleBoost * widthScale * glow);
 
             // Ranges from 0.75 to 1. |sin(π·11·t)| peaks 11 times a second.
             float strobe = 0.75f + 0.25f * Mathf.Abs(Mathf.Sin(time * ImpactStrobeHz * Mathf.PI));
-            impactOrb.main.startSize = new ParticleSystem.MinMaxCurve(2.4f * widthScale * glow * strobe, 3.8f * widthScale * glow * strobe);
+            var impactOrbMain = impactOrb.main;
+            impactOrbMain.startSize = new ParticleSystem.MinMaxCurve(2.4f * widthScale * glow * strobe, 3.8f * widthScale * glow * strobe);
 
-            impactChunks.shape.radius = 0.25f * widthScale;
-            impactSmoke.shape.radius = 0.4f * widthScale;
-            impactFire.shape.radius = 0.35f * widthScale;
-            impactFire.main.startSize = new ParticleSystem.MinMaxCurve(0.9f * widthScale, 2.4f * widthScale);
-            impactDebris.shape.radius = 0.3f * widthScale;
+            var impactChunksShape = impactChunks.shape;
+            impactChunksShape.radius = 0.25f * widthScale;
+            var impactSmokeShape = impactSmoke.shape;
+            impactSmokeShape.radius = 0.4f * widthScale;
+            var impactFireShape = impactFire.shape;
+            impactFireShape.radius = 0.35f * widthScale;
+            var impactFireMain = impactFire.main;
+            impactFireMain.startSize = new ParticleSystem.MinMaxCurve(0.9f * widthScale, 2.4f * widthScale);
+            var impactDebrisShape = impactDebris.shape;
+            impactDebrisShape.radius = 0.3f * widthScale;
 
             // The beam term is 14 × flicker × glow (×1.4 with heat), plus up to 26 from the flame
             // jet. Range is 7 m, rising to 21 m at full jet.

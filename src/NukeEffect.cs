@@ -413,7 +413,8 @@ namespace AtomicBreathMod
             ParticleFx.AddSpin(dust, ShockPuffSpin);
             // A thickness of 0.06 emits only from the outer 6% of the circle, so the wave starts
             // at its rim. The vapor ring uses 3%.
-            dust.shape.radiusThickness = DustWaveThickness;
+            var dustShape = dust.shape;
+            dustShape.radiusThickness = DustWaveThickness;
 
             vaporRing = VisualsPlus.Create(dustAnchor.transform, "VaporRing", ParticleFx.SmokePuffMaterial, new SystemSpec
             {
@@ -432,7 +433,8 @@ namespace AtomicBreathMod
                 StartColor = hot
             }, new[] { new Color(1f, 1f, 1f, 0.55f), new Color(0.85f, 0.88f, 0.95f, 0.2f) }, 0.05f);
             ParticleFx.AddSpin(vaporRing, ShockPuffSpin);
-            vaporRing.shape.radiusThickness = VaporRingThickness;
+            var vaporRingShape = vaporRing.shape;
+            vaporRingShape.radiusThickness = VaporRingThickness;
 
             // A wide, low ground skirt that bridges the blast base and the tall rising cloud - without it
             // the column looks too narrow and too tall to really be a mushroom.
@@ -756,7 +758,8 @@ namespace AtomicBreathMod
         {
             float coreFade = 1f - Mathf.Clamp01(elapsed / FireballCoreStopSeconds);
             SetRate(fireballCore, FireballCoreRate * coreFade);
-            fireballCore.shape.radius = Mathf.Max(MinShapeRadius, ringRadius * FireballCoreRadiusFactor);
+            var fireballCoreShape = fireballCore.shape;
+            fireballCoreShape.radius = Mathf.Max(MinShapeRadius, ringRadius * FireballCoreRadiusFactor);
             Visuals.SetStartColor(fireballCore, fire);
         }
 
@@ -786,7 +789,8 @@ namespace AtomicBreathMod
 
             // The weak dome above the back-eddy, a wider, flatter version of the top of the bubble.
             headDomeAnchor.transform.localPosition = Vector3.up * tubeRadius * HeadDomeHeightFactor;
-            headDome.shape.radius = Mathf.Max(MinShapeRadius, ringRadius * HeadDomeRadiusFactor);
+            var headDomeShape = headDome.shape;
+            headDomeShape.radius = Mathf.Max(MinShapeRadius, ringRadius * HeadDomeRadiusFactor);
             SetRate(headDome, HeadDomeRate * headStrength);
             Visuals.SetStartColor(headDome, smoke);
 
@@ -895,8 +899,10 @@ namespace AtomicBreathMod
             SetRate(dust, emitWave ? DustWaveRate : 0f);
             SetRate(vaporRing, emitWave ? VaporRingRate : 0f);
             // The ground emitters follow the ring radius, never below 2 units.
-            dust.shape.radius = Mathf.Max(MinShockShapeRadius, ringRadius);
-            vaporRing.shape.radius = Mathf.Max(MinShockShapeRadius, ringRadius);
+            var dustShape = dust.shape;
+            dustShape.radius = Mathf.Max(MinShockShapeRadius, ringRadius);
+            var vaporRingShape = vaporRing.shape;
+            vaporRingShape.radius = Mathf.Max(MinShockShapeRadius, ringRadius);
         }
 
         void MoveShockwaveSound(float ringRadius)

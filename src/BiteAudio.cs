@@ -62,9 +62,9 @@ public static class BiteAudio
 
         // The configured file is looked up on every play. The generated clip is built once, only
         // when first needed, and then cached.
-        AudioClip configHit = CustomAudio.Load(BreathSettings.BiteChompSoundName.Value);
+        AudioClip configChomp = CustomAudio.Load(BreathSettings.BiteChompSoundName.Value);
 
-        if (configHit == null && chompClip == null)
+        if (configChomp == null && chompClip == null)
         {
             chompClip = BuildChompClip();
         }
@@ -72,7 +72,7 @@ public static class BiteAudio
         BreathAudio.PlayOneShot(
             "BiteChompAudio",
             position,
-            configHit != null ? configHit : chompClip,
+            configChomp != null ? configChomp : chompClip,
             Volume,
             ChompMinDistance,
             ChompMaxDistance);
@@ -169,10 +169,10 @@ public static class BiteAudio
 
         float low = 0f;
         float middle = 0f;
-        float body = 0f;
-        float bodyPhase = 0f;
-        float toneFrequency = 0f;
+        float toneEnv = 0f;
         float tonePhase = 0f;
+        float toneFrequency = 0f;
+        float clickPhase = 0f;
 
         for (int i = 0; i < count; i++)
         {
@@ -183,8 +183,8 @@ public static class BiteAudio
             float clickFrequency = Mathf.Lerp(160f, 45f, Mathf.Clamp01(t * 12f));
             // Phase is accumulated rather than computed from t, so the sweep changes pitch without
             // jumps. The fall is complete after about 83 ms.
-            tonePhase += TwoPi * clickFrequency / sampleRate;
-            float click = Mathf.Sin(tonePhase) * Mathf.Exp(-t * 9f) * 1.2f;
+            clickPhase += TwoPi * clickFrequency / sampleRate;
+            float click = Mathf.Sin(clickPhase) * Mathf.Exp(-t * 9f) * 1.2f;
 
             // A noise burst under it: the sharp edge of the two jaws meeting.
             float mouth = Mathf.Exp(-t * 180f) * noise * 1.5f;
@@ -203,23 +203,23 @@ public static class BiteAudio
             {
                 // New tones start on average 60 times a second, and only in the first 0.5 s.
                 toneFrequency = 300f + (float)random.NextDouble() * 900f;
-                body = 0.4f + GrowlVolumeFactor * (float)random.NextDouble();
-                bodyPhase = 0f;
+                toneEnv = 0.4f + 0.6f * (float)random.NextDouble();
+                tonePhase = 0f;
             }
 
             float voice = 0f;
 
-            if (body > 0.001f)
+            if (toneEnv > 0.001f)
             {
-                bodyPhase += TwoPi * toneFrequency / sampleRate;
-                voice = Mathf.Sin(bodyPhase) * body;
+                tonePhase += TwoPi * toneFrequency / sampleRate;
+                voice = Mathf.Sin(tonePhase) * toneEnv;
                 // At 0.996 per sample, a tone starting at 0.4 to 1.0 falls below 0.001 after about
                 // 70 to 80 ms.
-                body *= 0.996f;
+                toneEnv *= 0.996f;
             }
 
             // Tanh soft-clips the sum, so the output stays within ±0.9.
-            data[i] = (float)System.Math.Tanh((click + mouth + knock + voice * GrowlVolumeFactor) * 1.1f) * 0.9f;
+            data[i] = (float)System.Math.Tanh((click + mouth + knock + voice * 0.6f) * 1.1f) * 0.9f;
         }
 
         return BreathAudio.MakeClip("BiteChomp", data);

@@ -206,7 +206,7 @@ public class BreathAudio
         // null clip. A radius of 60 gives 60 to 180 m; small clouds floor at 10 to 120 m.
         var source = new LoopingSound(parent, "BlackRainAudio", clip,
             BreathSettings.SoundVolume.Value * BreathSettings.NukeVolume.Value * RainVolumeFactor,
-            Mathf.Max(ClashMinDistance, radius), Mathf.Max(120f, radius * 3f));
+            Mathf.Max(10f, radius), Mathf.Max(120f, radius * 3f));
         source.SetPosition(position);
         return source;
     }
@@ -248,7 +248,7 @@ public class BreathAudio
         }
         // A radius of 40 gives 20 to 160 m; small fires floor at 10 to 100 m.
         PlayOneShot("IgnitionAudio", position, ignitionClip, volume * BreathSettings.FireVolume.Value,
-            Mathf.Max(ClashMinDistance, radius * 0.5f), Mathf.Max(100f, radius * 4f));
+            Mathf.Max(10f, radius * 0.5f), Mathf.Max(100f, radius * 4f));
     }
 
     /// <summary>
@@ -659,13 +659,12 @@ public class BreathAudio
             phase += TwoPi * hz / SampleRate;
 
             // growing charge-up crackle
-            noiseState += LoopCrossfadeSeconds * ((float)rng.NextDouble() * 2f - 1f - noiseState);
+            noiseState += 0.08f * ((float)rng.NextDouble() * 2f - 1f - noiseState);
             float crackle = noiseState * 1.2f;
 
             // The outer u fades the whole ramp in from silence. The third harmonic is weighted by
             // u a second time, so it only emerges late in the charge.
-            float sample = (Mathf.Sin(phase) * 0.45f + Mathf.Sin(phase * 3f) * 0.12f * u + crackle) * u;
-            data[i] = sample;
+            data[i] = (Mathf.Sin(phase) * 0.45f + Mathf.Sin(phase * 3f) * 0.12f * u + crackle) * u;
         }
         return MakeClip("AtomicCharge", data);
     }
@@ -700,13 +699,13 @@ public class BreathAudio
             rumbleFilter += alpha * (body - rumbleFilter);
 
             // rolling rumble tail coming in almost at once, then fading
-            float rumbleEnv = Mathf.Clamp01(t * BoomClipSeconds) * Mathf.Exp(-t * 0.45f);
+            float rumbleEnv = Mathf.Clamp01(t * 12f) * Mathf.Exp(-t * 0.45f);
             float tail = rumbleFilter * 9f * rumbleEnv;
 
             // descending sub-boom: the fireball lifting off
             float boomHz = Mathf.Lerp(70f, 22f, Mathf.Clamp01(t / 1.5f));
             boomPhase += TwoPi * boomHz / SampleRate;
-            float boe = Mathf.Sin(boomPhase) * Mathf.Exp(-t * 0.5f) * 0.9f;
+            float subBoom = Mathf.Sin(boomPhase) * Mathf.Exp(-t * 0.5f) * 0.9f;
 
             // lowpassed wind roaring in, gusting with a slow drift
             airState += 0.006f * (noise - airState);
@@ -724,7 +723,7 @@ public class BreathAudio
             debris *= 0.995f;
             float crackle = debris * noise;
 
-            float sample = blast + tail + boe + air + crackle;
+            float sample = blast + tail + subBoom + air + crackle;
             // soft clip with headroom to spare
             data[i] = Mathf.Clamp(SoftClip(sample * 1.3f), -1f, 1f);
         }
@@ -830,7 +829,7 @@ public class BreathAudio
             // restarts the sine at zero phase.
             if (rng.NextDouble() < (double)GeigerClicksPerSecond / SampleRate)
             {
-                clickEnv = GeigerVolumeFactor + 0.45f * (float)rng.NextDouble();
+                clickEnv = 0.55f + 0.45f * (float)rng.NextDouble();
                 phase = 0f;
             }
             phase += clickPhaseIncrement;
@@ -928,7 +927,7 @@ public class BreathAudio
             spark += 0.3f * (noise - spark);   // close scrape
 
             // The rumble swings 62 Hz by ±8%, about 57 to 67 Hz, seven times a second.
-            float rumbleHz = 62f * (1f + LoopCrossfadeSeconds * Mathf.Sin(TwoPi * 7f * t));
+            float rumbleHz = 62f * (1f + 0.08f * Mathf.Sin(TwoPi * 7f * t));
             rumbleSine += TwoPi * rumbleHz / SampleRate;
             // harmonic growl: nine sine partials at 1/n amplitude, soft-clipped
             float growl = 0f;
@@ -975,7 +974,7 @@ public class BreathAudio
     internal static void MakeSeamless(ref float[] data)
     {
         // crossfade the tail into the head so loops wrap without a pop
-        var fade = Mathf.Min(data.Length / 4, (int)(SampleRate * 0.08f));
+        var fade = Mathf.Min(data.Length / 4, (int)(SampleRate * LoopCrossfadeSeconds));
         for (int i = 0; i < fade; i++)
         {
             float w = (float)i / fade;

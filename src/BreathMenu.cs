@@ -196,7 +196,7 @@ public static class BreathMenu
     {
         var page = root.CreatePage("Beam", BeamColor);
         AddFloat(page, "Beam Length", BeamColor, BreathSettings.BeamLength, 10f, 10f, 500f);
-        AddFloat(page, "Beam Width", BeamColor, BreathSettings.BeamWidth, 0.5f, 0.25f, 20f);
+        AddFloat(page, "Beam Width", BeamColor, BreathSettings.BeamWidth, 0.5f, 0.25f, BreathSettings.MaxBeamWidth);
         AddFloat(page, "Beam Seconds", BeamColor, BreathSettings.BeamSeconds, 0.5f, 0.5f, 30f);
         AddFloat(page, "Beam Extend Seconds", BeamColor, BreathSettings.BeamExtendSeconds, 0.05f, 0f, 3f);
         AddFloat(page, "Beam Smoothing", BeamColor, BreathSettings.BeamSmoothing, 0.05f, 0f, 1.5f);

@@ -245,7 +245,7 @@ namespace AtomicBreathMod
                     // At Time.time = 10 the hue is Repeat(3.5, 1) = 0.5. The result changes with
                     // time, so callers must fetch the palette again each frame to animate it.
                     float hue = Mathf.Repeat(Time.time * RainbowCyclesPerSecond, 1f);
-                    core = Color.Lerp(Color.HSVToRGB(hue, RainbowCyclesPerSecond, 1f), Color.white, 0.4f);
+                    core = Color.Lerp(Color.HSVToRGB(hue, 0.35f, 1f), Color.white, 0.4f);
                     glow = Color.HSVToRGB(hue, 0.95f, 1f);
                     break;
                 }

@@ -27,10 +27,7 @@ namespace AtomicBreathMod
         private const int CrackBranchEvery = 16;
         private const float CrackStep = 1.4f;
 
-        /// <summary>
-        /// Shared by the scorch bloom peak, the stamp falloff width and the streak lobe contrast,
-        /// so changing it alters all three.
-        /// </summary>
+        /// <summary>Peak alpha of the soft scorch bloom under the cracks.</summary>
         private const float ScorchStrength = 0.6f;
 
         /// <summary>
@@ -262,7 +259,7 @@ namespace AtomicBreathMod
                     // Full strength within 0.4 of the radius, zero at 0.4r + max(0.5, 0.6r). For r
                     // = 2.6 that is full out to 1.04 pixels and zero at 2.6. The 0.5 floor keeps
                     // the divisor positive for thin tips.
-                    float contribution = Mathf.Clamp01(1f - (d - radius * 0.4f) / Mathf.Max(0.5f, radius * ScorchStrength)) * strength;
+                    float contribution = Mathf.Clamp01(1f - (d - radius * 0.4f) / Mathf.Max(0.5f, radius * 0.6f)) * strength;
                     int idx = py * CrackSize + px;
                     // Keeping the maximum means overlapping stamps and crossing cracks never get
                     // brighter than the strongest one.
@@ -278,11 +275,11 @@ namespace AtomicBreathMod
         {
             Texture2D t = new Texture2D(StreakWidth, StreakHeight, TextureFormat.RGBA32, false);
 
-            // haloV is 31.5, so v runs from -1 on the bottom row to 1 on the top.
-            float haloV = (StreakHeight - 1) * 0.5f;
+            // halfHeight is 31.5, so v runs from -1 on the bottom row to 1 on the top.
+            float halfHeight = (StreakHeight - 1) * 0.5f;
             for (int y = 0; y < StreakHeight; y++)
             {
-                float v = (y - haloV) / haloV;
+                float v = (y - halfHeight) / halfHeight;
 
                 // Gaussian envelope: strongest along the centerline
                 // (v = 0), falling off to near-zero by the band's edge.
@@ -302,7 +299,7 @@ namespace AtomicBreathMod
                     float laneNoise = Mathf.PerlinNoise(wobbleX, wobbleY + v * 1.5f);
                     float streakiness = 0.5f + 0.5f * Mathf.Sin(u * Mathf.PI * 2f * 5f + laneNoise * 6f + v * 2f);
                     // Ranges from 0.4 between lobes to 1.0 on a lobe peak.
-                    float lateralMask = 0.4f + ScorchStrength * streakiness * streakiness * streakiness;
+                    float lateralMask = 0.4f + 0.6f * streakiness * streakiness * streakiness;
 
                     // On the centerline the envelope (1) plus the boost (0.5) passes 1 and clamps,
                     // so the core is solid.

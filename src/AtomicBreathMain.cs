@@ -258,7 +258,7 @@ namespace AtomicBreathMod
             ClashManager.Reset();
             state = BreathState.Idle;
             nukeTimer = -1f;
-            lastSentPhase = 0;
+            lastSentPhase = BeamActor.PhaseOff;
             Combat.RefreshPlayerColliders();
             // Network sends wait 6 s after each scene load.
             networkReadyTime = Time.time + NetworkGraceSeconds;
@@ -441,7 +441,7 @@ namespace AtomicBreathMod
             stateTimer = BreathSettings.ChargeSeconds.Value * style.ChargeScale;
             local.AuraLevel = 0f;
             local.Extend = 0f;
-            local.Phase = 1;
+            local.Phase = BeamActor.PhaseCharging;
             local.Intensity = 1f;
             local.Simple = false;
             local.ForceSmoke = false;
@@ -483,7 +483,7 @@ namespace AtomicBreathMod
             // Snapping to head forward stops the new beam from swinging in from the last beam's
             // direction.
             smoothedDirection = head.forward;
-            local.Phase = 2;
+            local.Phase = BeamActor.PhaseFiring;
 
             // The Shin Godzilla style starts its gas sequence.
             if (BreathSettings.CurrentBeamStyle == BeamStyle.ShinGodzilla)
@@ -502,7 +502,7 @@ namespace AtomicBreathMod
             damageTimer -= deltaTime;
             local.AuraLevel = 1f;
             // The player is protected while the beam is out.
-            Combat.ProtectPlayerFor(AuraFadeSeconds);
+            Combat.ProtectPlayerFor(ProtectionPaddingSeconds);
 
             // The beam follows the head smoothly.
             smoothedDirection = SmoothDirection(smoothedDirection, head.forward, deltaTime);
@@ -513,7 +513,7 @@ namespace AtomicBreathMod
             local.Extend = Visuals.EaseOut(elapsed / extendTime);
 
             // The beam tapers off at the end.
-            float widthFactor = Mathf.Max(SendIntervalSeconds, Mathf.Clamp01(stateTimer / BeamTaperSeconds));
+            float widthFactor = Mathf.Max(0.05f, Mathf.Clamp01(stateTimer / BeamTaperSeconds));
             ApplyBeamStyle(elapsed, ref widthFactor);
 
             // Every frame recomputes emitters, ends and the recoil direction.
@@ -656,7 +656,7 @@ namespace AtomicBreathMod
             damageTimer = 0f;
             local.AuraLevel = 1f;
             local.Extend = 0f;
-            local.Phase = 2;
+            local.Phase = BeamActor.PhaseFiring;
         }
 
         // Like TickFiring, but narrower, without smoothing and without a nuke.
@@ -666,12 +666,12 @@ namespace AtomicBreathMod
             damageTimer -= deltaTime;
             local.AuraLevel = 1f;
             // Refreshed every frame, so protection lasts 1.5 s past the last tail frame.
-            Combat.ProtectPlayerFor(AuraFadeSeconds);
+            Combat.ProtectPlayerFor(ProtectionPaddingSeconds);
 
             float elapsed = firingTotalSeconds - stateTimer;
             local.Extend = Visuals.EaseOut(elapsed / Mathf.Max(0.01f, BreathSettings.BeamExtendSeconds.Value));
             // The tail is 0.6 of a normal beam width and tapers the same way.
-            float widthFactor = Mathf.Max(SendIntervalSeconds, Mathf.Clamp01(stateTimer / BeamTaperSeconds)) * TailWidthFactor;
+            float widthFactor = Mathf.Max(0.05f, Mathf.Clamp01(stateTimer / BeamTaperSeconds)) * TailWidthFactor;
             ComputeEmitters(head, head.forward, findEnds: true, widthFactor);
             // The tail aims backwards, so its recoil is taken from the emitter span and pushes the
             // player forward.
@@ -691,7 +691,7 @@ namespace AtomicBreathMod
             Trace.Event("Beam end" + (interrupted ? " (interrupted)" : ""));
             state = BreathState.Cooldown;
             stateTimer = BreathSettings.CooldownSeconds.Value + (interrupted ? InterruptCooldownExtraSeconds : 0f);
-            local.Phase = 0;
+            local.Phase = BeamActor.PhaseOff;
 
             // No blast after a clash cut, after the tail, when disabled, or with no emitters.
             // Count is checked because the end of emitter 0 is read below.
@@ -783,15 +783,15 @@ namespace AtomicBreathMod
             }
 
             // The style can replace the emitter slots.
-            EmitterOverride eo = BeamStyles.Get(BreathSettings.CurrentBeamStyle).Emitters;
+            EmitterOverride emitterOverride = BeamStyles.Get(BreathSettings.CurrentBeamStyle).Emitters;
             // The style's emitter choice wins over the emitter mode setting.
-            if (eo == EmitterOverride.Eyes)
+            if (emitterOverride == EmitterOverride.Eyes)
             {
                 activeSlots.Clear();
                 activeSlots.Add(Slot.LeftEye);
                 activeSlots.Add(Slot.RightEye);
             }
-            else if (eo == EmitterOverride.ThreeHeads)
+            else if (emitterOverride == EmitterOverride.ThreeHeads)
             {
                 activeSlots.Clear();
                 activeSlots.Add(Slot.Mouth);
@@ -821,10 +821,9 @@ namespace AtomicBreathMod
             // Beams converge on a point far along the aim direction.
             Vector3 convergePoint = head.position + aimDirection * ConvergeDistance;
 
-            BeamStyle style = BreathSettings.CurrentBeamStyle;
-            StyleDefinition def = BeamStyles.Get(style);
-            float length = EffectiveBeamLength(def);
-            bool goo = def.Look.Goo > 0.5f;
+            StyleDefinition style = BeamStyles.Get(BreathSettings.CurrentBeamStyle);
+            float length = EffectiveBeamLength(style);
+            bool goo = style.Look.Goo > 0.5f;
 
             for (int i = 0; i < activeSlots.Count; i++)
             {
@@ -912,19 +911,19 @@ namespace AtomicBreathMod
                     float sideSign = slot == Slot.LeftHand ? -ShoulderSideOffset : ShoulderSideOffset;
                     // The shoulder is guessed 0.2 m to the side of and 0.15 m above the chest.
                     Vector3 shoulder = GetChestPosition(head) + head.right * sideSign + Vector3.up * ShoulderUpOffset;
-                    Vector3 own = hand.transform.position - shoulder;
+                    Vector3 armDirection = hand.transform.position - shoulder;
 
                     // Hand too close to the shoulder: use the convergence direction.
-                    if (own.magnitude < MinArmPointDistance) return converge;
+                    if (armDirection.magnitude < MinArmPointDistance) return converge;
 
-                    own.Normalize();
+                    armDirection.Normalize();
 
                     // Each hand has its own smoothed direction.
                     int index = (int)slot;
                     if (followDirections[index].sqrMagnitude < MinDirectionSqrMagnitude)
-                        followDirections[index] = own;
+                        followDirections[index] = armDirection;
 
-                    followDirections[index] = SmoothDirection(followDirections[index], own, frameDelta);
+                    followDirections[index] = SmoothDirection(followDirections[index], armDirection, frameDelta);
                     return followDirections[index];
             }
         }
@@ -949,8 +948,8 @@ namespace AtomicBreathMod
             // Must match the stage lengths in ApplyBeamStyle, including the 0.1 s floors, or the
             // final beam gets cut short or runs long. With BeamSeconds 4, gas 2 and fire 1.5 the
             // beam lasts 7.5 s and the final stage gets the last 4 s.
-            return Mathf.Max(0.1f, BreathSettings.ShinGasSeconds.Value)
-                + Mathf.Max(0.1f, BreathSettings.ShinFireSeconds.Value);
+            return Mathf.Max(ShinMinStageSeconds, BreathSettings.ShinGasSeconds.Value)
+                + Mathf.Max(ShinMinStageSeconds, BreathSettings.ShinFireSeconds.Value);
         }
 
         // Updates the rainbow colours each frame.
@@ -973,20 +972,20 @@ namespace AtomicBreathMod
             local.Intensity = 1f;
             damageAllowed = true;
 
-            StyleDefinition settings = BeamStyles.Get(BreathSettings.CurrentBeamStyle);
-            local.Look.CopyFrom(settings.Look);
+            StyleDefinition style = BeamStyles.Get(BreathSettings.CurrentBeamStyle);
+            local.Look.CopyFrom(style.Look);
 
             if (BreathSettings.CurrentBeamStyle != BeamStyle.ShinGodzilla)
             {
-                widthFactor = widthFactor * settings.Width;
-                local.Intensity = settings.Intensity;
+                widthFactor = widthFactor * style.Width;
+                local.Intensity = style.Intensity;
                 RefreshRainbow();
                 return;
             }
 
             // Stages: gas, then fire, then the final beam.
-            float gas = Mathf.Max(0.1f, BreathSettings.ShinGasSeconds.Value);
-            float fire = Mathf.Max(0.1f, BreathSettings.ShinFireSeconds.Value);
+            float gas = Mathf.Max(ShinMinStageSeconds, BreathSettings.ShinGasSeconds.Value);
+            float fire = Mathf.Max(ShinMinStageSeconds, BreathSettings.ShinFireSeconds.Value);
             int from, to;
             float blend;
             // Stage 0 holds until the gas ends, then blends toward the fire over 0.35 s and holds.
@@ -1311,7 +1310,7 @@ namespace AtomicBreathMod
             }
 
             // A beam that just started firing extends from the start.
-            if (packet.Phase == 2 && actor.Phase != 2)
+            if (packet.Phase == BeamActor.PhaseFiring && actor.Phase != BeamActor.PhaseFiring)
                 actor.Extend = 0f;
             // The extend reset above compares against the previous phase, so it must run before
             // the phase is overwritten.
@@ -1319,32 +1318,32 @@ namespace AtomicBreathMod
             // Unknown style numbers fall back to Default instead of being cast to an undefined
             // enum value.
             actor.Style = packet.Style < Enum.GetValues(typeof(BeamStyle)).Length ? (BeamStyle)packet.Style : BeamStyle.Default;
-            StyleDefinition settings = BeamStyles.Get(actor.Style);
-            actor.Look.CopyFrom(settings.Look);
+            StyleDefinition style = BeamStyles.Get(actor.Style);
+            actor.Look.CopyFrom(style.Look);
             // Remote Shin beams use a fixed brightness of 1 instead of the style's intensity.
-            actor.Intensity = actor.Style == BeamStyle.ShinGodzilla ? 1f : settings.Intensity;
+            actor.Intensity = actor.Style == BeamStyle.ShinGodzilla ? 1f : style.Intensity;
             actor.Count = packet.Count;
             actor.Core = packet.Core;
             actor.Glow = packet.Glow;
             // For a remote Shin beam the flame jet is recovered from the received glow colour,
             // because ShinFireLikeness peaks when the glow matches the fire stage.
-            actor.FlameJet = actor.Style == BeamStyle.ShinGodzilla && packet.Phase == 2
+            actor.FlameJet = actor.Style == BeamStyle.ShinGodzilla && packet.Phase == BeamActor.PhaseFiring
                 ? ShinFireLikeness(packet.Glow) : 0f;
             actor.BeamLength = packet.BeamLength;
             actor.Chest = packet.Chest;
             actor.LastReceivedTime = Time.time;
 
             // The aura level comes from the packet while charging; it is full while firing.
-            if (packet.Phase == 1) actor.AuraLevel = packet.AuraLevel;
+            if (packet.Phase == BeamActor.PhaseCharging) actor.AuraLevel = packet.AuraLevel;
 
             actor.PlayerDamage = packet.PlayerDamage;
             actor.PlayerPush = packet.PlayerPush;
             // In phase 2 the aura is always full. In phase 1 the sent aura level is used.
-            if (packet.Phase == 2) actor.AuraLevel = 1f;
+            if (packet.Phase == BeamActor.PhaseFiring) actor.AuraLevel = 1f;
 
             // Four entries are copied because four is the most slots BuildActiveSlots produces
             // (Everything). Count says how many are in use.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < BeamActor.MaxEmitters; i++)
             {
                 actor.Starts[i] = packet.Starts[i];
                 actor.Ends[i] = packet.Ends[i];
@@ -1365,14 +1364,14 @@ namespace AtomicBreathMod
                 float silence = Time.time - actor.LastReceivedTime;
 
                 // No new data: charge/fire stops instead of freezing.
-                if (actor.Phase != 0 && silence > RemoteTimeoutSeconds) actor.Phase = 0;
+                if (actor.Phase != BeamActor.PhaseOff && silence > RemoteTimeoutSeconds) actor.Phase = BeamActor.PhaseOff;
 
                 // Remote beams extend over 0.35 s here, because packets only reset the extend to 0
                 // and never set it.
-                if (actor.Phase == 2) actor.Extend = Mathf.Min(1f, actor.Extend + deltaTime / RemoteExtendSeconds);
-                if (actor.Phase == 0) actor.AuraLevel = Mathf.Max(0f, actor.AuraLevel - deltaTime / AuraFadeSeconds);
+                if (actor.Phase == BeamActor.PhaseFiring) actor.Extend = Mathf.Min(1f, actor.Extend + deltaTime / RemoteExtendSeconds);
+                if (actor.Phase == BeamActor.PhaseOff) actor.AuraLevel = Mathf.Max(0f, actor.AuraLevel - deltaTime / AuraFadeSeconds);
 
-                if (actor.Phase == 0 && silence > RemoteForgetSeconds) forgetList.Add(pair.Key);
+                if (actor.Phase == BeamActor.PhaseOff && silence > RemoteForgetSeconds) forgetList.Add(pair.Key);
             }
 
             // Removal happens after the loop because a Dictionary cannot change while it is being
@@ -1392,12 +1391,12 @@ namespace AtomicBreathMod
             {
                 // Resetting the last phase makes the first send after the lobby is ready count as
                 // a change.
-                lastSentPhase = 0;
+                lastSentPhase = BeamActor.PhaseOff;
                 return;
             }
 
             // Forcing phase 0 turns this send into a change, so others see the beam stop.
-            if (forceOff) local.Phase = 0;
+            if (forceOff) local.Phase = BeamActor.PhaseOff;
 
             // Phase changes go out at once. Phase 0 is sent only on the change, and active phases
             // repeat every 0.05 s (20 per second).
@@ -1405,7 +1404,7 @@ namespace AtomicBreathMod
             sendTimer -= deltaTime;
 
             // Remote copies time out after 1000 ms; keepalive must stay ahead of that limit.
-            if (!changed && (local.Phase == 0 || sendTimer > 0f)) return;
+            if (!changed && (local.Phase == BeamActor.PhaseOff || sendTimer > 0f)) return;
 
             sendTimer = SendIntervalSeconds;
             lastSentPhase = local.Phase;
@@ -1437,7 +1436,7 @@ namespace AtomicBreathMod
                 Id = DummyId,
                 IsDummy = true,
                 Count = 1,
-                Phase = 2,
+                Phase = BeamActor.PhaseFiring,
             };
             BreathSettings.GetPalette(BreathColor.BurningRed, out dummy.Core, out dummy.Glow);
             // It starts 14 meters away in front.
@@ -1469,7 +1468,7 @@ namespace AtomicBreathMod
                 + (toPlayer / distance) * (distance - DummyStopShort);
             dummy.Extend = 1f;
             dummy.BeamLength = BreathSettings.BeamLength.Value;
-            dummy.Phase = 2;
+            dummy.Phase = BeamActor.PhaseFiring;
         }
 
         // ==================== nukes ==================== //

@@ -35,7 +35,7 @@ namespace AtomicBreathMod
         public Color Core = Color.white;
         public Color Glow = Color.cyan;
         public float Extend = 1f;
-        public float BeamLength = 100f;
+        public float BeamLength = DefaultBeamLength;
         public float Intensity = 1f;
         public bool Simple;
         public bool ForceSmoke;
@@ -92,7 +92,7 @@ namespace AtomicBreathMod
                 if (!effect.IsValid)
                 {
                     effects[i] = null;
-                    appliedPhase[i] = 0;
+                    appliedPhase[i] = PhaseOff;
                     continue;
                 }
 

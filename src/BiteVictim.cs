@@ -29,7 +29,7 @@ namespace AtomicBreathMod
             switch (packet.Stage)
             {
                 // hold
-                case 1:
+                case BitePacket.StageHold:
                     if (!held || biter != packet.Sender)
                     {
                         Trace.Event("Bitten by player " + packet.Sender);
@@ -46,7 +46,7 @@ namespace AtomicBreathMod
                     lastHoldTime = Time.time;
                     break;
                 // fling
-                case 2:
+                case BitePacket.StageFling:
                     if (held && biter == packet.Sender)
                     {
                         Trace.Event("Flung by player " + packet.Sender);
@@ -67,7 +67,7 @@ namespace AtomicBreathMod
                     }
                     break;
                 // stop
-                case 0:
+                case BitePacket.StageRelease:
                     if (held && biter == packet.Sender)
                     {
                         Release();

@@ -256,7 +256,7 @@ namespace AtomicBreathMod
                 ChestY = actor.Chest.y,
                 ChestZ = actor.Chest.z
             };
-            for(int emitter = 0; emitter < 4; emitter++)
+            for(int emitter = 0; emitter < BeamActor.MaxEmitters; emitter++)
             {
                 message.Values[emitter * BeamMessage.ValuesPerEmitter] = actor.Starts[emitter].x;
                 message.Values[emitter * BeamMessage.ValuesPerEmitter + 1] = actor.Starts[emitter].y;
@@ -664,14 +664,14 @@ namespace AtomicBreathMod
                 Style = message.Style,
                 PlayerDamage = message.PlayerDamage,
                 PlayerPush = message.PlayerPush,
-                Count = Mathf.Clamp((int)message.Count, 0, 4),
+                Count = Mathf.Clamp(message.Count, 0, BeamActor.MaxEmitters),
                 Core = new Color(message.CoreR, message.CoreG, message.CoreB, 1.0f),
                 Glow = new Color(message.GlowR, message.GlowG, message.GlowB, 1.0f),
                 BeamLength = message.BeamLength,
                 AuraLevel = message.AuraLevel,
                 Chest = new Vector3(message.ChestX, message.ChestY, message.ChestZ)
             };
-            for(int emitter = 0; emitter < 4; emitter++)
+            for(int emitter = 0; emitter < BeamActor.MaxEmitters; emitter++)
             {
                 int start = emitter * BeamMessage.ValuesPerEmitter;
                 packet.Starts[emitter] = new Vector3(message.Values[start], message.Values[start + 1], message.Values[start + 2]);

@@ -94,7 +94,7 @@ public static class ImpactDecals
         lastPoints[emitterKey] = end;
 
         // With widthScale 1: 3.2 × 1.15 = 3.68, then randomised to between about 3.13 and 4.42.
-        float size = BaseSize * (0.7f + 0.45f * widthScale) * Random.Range(GlowSizeFactor, 1.2f);
+        float size = BaseSize * (0.7f + 0.45f * widthScale) * Random.Range(0.85f, 1.2f);
         Spawn(point, normal, size, glow, BreathSettings.CrackLifetimeSeconds.Value, GlowSeconds);
     }
 
@@ -138,7 +138,7 @@ public static class ImpactDecals
                 {
                     // Flicker ranges from 0.85 to 1.0. Using Born as the noise row keeps marks out
                     // of step with each other.
-                    float flicker = GlowSizeFactor + 0.15f * Mathf.PerlinNoise(time * 12f, decal.Born);
+                    float flicker = 0.85f + 0.15f * Mathf.PerlinNoise(time * 12f, decal.Born);
                     // At full heat the colour is the given glow. It shifts toward orange as the
                     // mark cools.
                     Color glowColor = Color.Lerp(new Color(1f, 0.45f, 0.1f, 1f), decal.Glow, glowFade);

@@ -313,9 +313,9 @@ namespace AtomicBreathMod
             stemSpeed = cloudHeight / StemTravelSeconds;
 
             var hot = Color.white;
-            var fireGradient = new[] { hot, Color.Lerp(hotColor, fireColor, 0.25f), fireColor, Color.Lerp(fireColor, Color.black, HeadMaxScreenSize) };
-            var smokeGradient = new[] { hot, new Color(1f, 0.8f, 0.6f, 0.8f), new Color(0.5f, 0.3f, 0.2f, 0.5f) };
-            var debrisGradient = new[] { new Color(1f, 1f, 1f, 0.95f), new Color(0.85f, 0.85f, 0.85f, 0.9f), new Color(0.7f, 0.7f, 0.7f, 0.8f) };
+            var fireGradient = new[] { hot, Color.Lerp(hotColor, fireColor, 0.25f), fireColor, Color.Lerp(fireColor, Color.black, 0.65f) };
+            var fireFadeGradient = new[] { hot, new Color(1f, 0.8f, 0.6f, 0.8f), new Color(0.5f, 0.3f, 0.2f, 0.5f) };
+            var smokeGradient = new[] { new Color(1f, 1f, 1f, 0.95f), new Color(0.85f, 0.85f, 0.85f, 0.9f), new Color(0.7f, 0.7f, 0.7f, 0.8f) };
 
             var orb = VisualsPlus.Create(root.transform, "FlashOrb", Visuals.GlowMaterial, new SystemSpec
             {
@@ -356,7 +356,7 @@ namespace AtomicBreathMod
                 MinSize = 0.25f * scale,
                 MaxSize = 0.7f * scale,
                 Lifetime = 3f,
-                MinSpeed = HeadPuffMaxSize * scale,
+                MinSpeed = 25f * scale,
                 MaxSpeed = 90f * scale,
                 Gravity = 0.8f,
                 Shape = ParticleSystemShapeType.Hemisphere,
@@ -479,7 +479,7 @@ namespace AtomicBreathMod
                 MaxScreenSize = StemMaxScreenSize,
                 StartColor = hot,
                 MaxParticles = HeadMaxParticles
-            }, debrisGradient, 0.05f);
+            }, smokeGradient, 0.05f);
             ParticleFx.AddSpin(stem, StemSpin);
             ParticleFx.AddTurbulence(stem, StemTurbulence * scale, StemTurbulenceFrequency, 0.6f);
             ParticleFx.SetSizeCurve(stem, StemSizeStart, StemSizePeakAt, StemSizeEnd);
@@ -498,7 +498,7 @@ namespace AtomicBreathMod
                 ConeAngle = StemConeAngle,
                 MaxScreenSize = StemMaxScreenSize,
                 StartColor = hot
-            }, smokeGradient, 0.05f);
+            }, fireFadeGradient, 0.05f);
             ParticleFx.AddSpin(stemFire, StemFireSpin);
             ParticleFx.AddTurbulence(stemFire, StemTurbulence * scale, FireTurbulenceFrequency, 0.6f);
             ParticleFx.SetSortingOrder(stemFire, FireSortingOrder);
@@ -514,7 +514,7 @@ namespace AtomicBreathMod
                 MaxScreenSize = StemMaxScreenSize,
                 StartColor = hot,
                 MaxParticles = HeadMaxParticles
-            }, debrisGradient, 0.12f);
+            }, smokeGradient, 0.12f);
             ParticleFx.AddSpin(stemLinger, StemSpin);
             ParticleFx.AddTurbulence(stemLinger, StemTurbulence * scale, StemTurbulenceFrequency, 0.6f);
             ParticleFx.SetSizeCurve(stemLinger, SmokeSizeStart, SmokeSizePeakAt, SmokeSizeEnd);
@@ -534,11 +534,11 @@ namespace AtomicBreathMod
                 MaxSpeed = FireballCoreMaxSpeed * scale,
                 Rate = 0f,
                 Shape = ParticleSystemShapeType.Sphere,
-                ShapeRadius = headRingRadius * 0.3f * FireballCoreRadiusFactor,
+                ShapeRadius = headRingRadius * HeadStartScale * FireballCoreRadiusFactor,
                 ShapeScale = new Vector3(1f, FireballCoreFlatten, 1f),
                 MaxScreenSize = HeadMaxScreenSize,
                 StartColor = hot
-            }, smokeGradient, 0.05f);
+            }, fireFadeGradient, 0.05f);
             ParticleFx.AddSpin(fireballCore, FireballCoreSpin);
             ParticleFx.AddTurbulence(fireballCore, FireballCoreTurbulence * scale, FireTurbulenceFrequency, 0.6f);
             ParticleFx.SetSizeCurve(fireballCore, 0.5f, 0.4f, 1f);
@@ -554,7 +554,7 @@ namespace AtomicBreathMod
                 MaxScreenSize = HeadMaxScreenSize,
                 StartColor = hot,
                 MaxParticles = HeadMaxParticles
-            }, debrisGradient, 0.08f);
+            }, smokeGradient, 0.08f);
             ParticleFx.AddSpin(headRoll, HeadSpin);
             ParticleFx.AddTurbulence(headRoll, HeadTurbulence * scale, HeadTurbulenceFrequency, 0.6f);
             ParticleFx.SetSizeCurve(headRoll, SmokeSizeStart, SmokeSizePeakAt, SmokeSizeEnd);
@@ -572,12 +572,12 @@ namespace AtomicBreathMod
                 MaxSpeed = HeadDomeMaxSpeed * scale,
                 Rate = 0f,
                 Shape = ParticleSystemShapeType.Sphere,
-                ShapeRadius = headRingRadius * 0.3f * HeadDomeRadiusFactor,
+                ShapeRadius = headRingRadius * HeadStartScale * HeadDomeRadiusFactor,
                 ShapeScale = new Vector3(1f, HeadDomeFlatten, 1f),
                 MaxScreenSize = HeadMaxScreenSize,
                 StartColor = hot,
                 MaxParticles = HeadMaxParticles
-            }, debrisGradient, 0.08f);
+            }, smokeGradient, 0.08f);
             ParticleFx.AddSpin(headDome, HeadSpin);
             ParticleFx.AddTurbulence(headDome, HeadTurbulence * scale, HeadTurbulenceFrequency, 0.6f);
             ParticleFx.SetBuoyancy(headDome, HeadDomeBuoyancy);
@@ -593,7 +593,7 @@ namespace AtomicBreathMod
                 Rate = 0f,
                 MaxScreenSize = HeadMaxScreenSize,
                 StartColor = hot
-            }, smokeGradient, 0.08f);
+            }, fireFadeGradient, 0.08f);
             ParticleFx.AddSpin(headFire, HeadFireSpin);
             ParticleFx.AddTurbulence(headFire, HeadFireTurbulence * scale, FireTurbulenceFrequency, 0.6f);
             ParticleFx.SetSortingOrder(headFire, FireSortingOrder);
@@ -615,7 +615,7 @@ namespace AtomicBreathMod
                     MaxSize = WhiteoutSize,
                     Lifetime = WhiteoutParticleLife,
                     Rate = 0f,
-                    MaxScreenSize = FireballCoreMinSize,
+                    MaxScreenSize = 10f,
                     Shape = ParticleSystemShapeType.Sphere,
                     ShapeRadius = 0.001f,
                     StartColor = WhiteoutColor,
@@ -670,7 +670,7 @@ namespace AtomicBreathMod
             float ramp = Mathf.Clamp01(elapsed / FlashRampSeconds);
             flashLight.intensity = FlashLightIntensity * flashT * flashT * ramp;
             // Perlin noise makes the flicker multiplier range from about 0.85 to 1.15.
-            float flicker = 0.85f + 0.3f * Mathf.PerlinNoise(elapsed * FireLightFlickerSpeed, FireLightFlickerSeed);
+            float flicker = FireLightFlickerBase + FireLightFlickerAmount * Mathf.PerlinNoise(elapsed * FireLightFlickerSpeed, FireLightFlickerSeed);
             // The fire light fades linearly to zero at 14 s, which is 70% of the 20 s lifetime.
             fireLight.intensity = FireLightIntensity * Mathf.Clamp01(1f - elapsed / (TotalSeconds * FireLightFadeFraction)) * flicker;
 
@@ -820,7 +820,7 @@ namespace AtomicBreathMod
             // At stemSpeed 20 that gives 2.3 s, so full-speed puffs die about when they reach the
             // cap. The divisor is floored at 1, so a zero cloud height gives a 1 s lifetime
             // instead of a division by zero.
-            float lifetime = columnHeight / Mathf.Max(MinColumnHeight, stemSpeed);
+            float lifetime = columnHeight / Mathf.Max(1f, stemSpeed);
             float stemRamp = Mathf.Clamp01(elapsed / StemRampSeconds);
             // Stem emission holds until StemStopSeconds, then tapers to zero over 2.5 s.
             float stemFade = 1f - Mathf.Clamp01((elapsed - StemStopSeconds) / StemTaperSeconds);
@@ -953,7 +953,7 @@ namespace AtomicBreathMod
             pillar.enabled = show;
             if (!show) return;
             float p = elapsed / PillarSeconds;
-            float w = radius * 0.28f * (1f - p) * Mathf.Clamp01(elapsed / DustWaveThickness);
+            float w = radius * 0.28f * (1f - p) * Mathf.Clamp01(elapsed / 0.06f);
             pillar.SetPosition(0, center);
             // The pillar reaches 2.2× the cloud height. Its alpha falls from 1 to 0.4.
             pillar.SetPosition(1, center + Vector3.up * cloudHeight * 2.2f);

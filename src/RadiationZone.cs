@@ -111,7 +111,7 @@ public class RadiationZone
     /// The 7 extra seconds match HazeLifetime, the longest particle life. Particles emitted at the
     /// very end of the fade can expire before the root is destroyed.
     /// </summary>
-    public bool IsAlive => !disposed && elapsed < totalSeconds + FadeSeconds + 7f;
+    public bool IsAlive => !disposed && elapsed < totalSeconds + FadeSeconds + HazeLifetime;
 
     public RadiationZone(Vector3 blastCenter, float blastRadius, float sizeScale, bool damageEnabled)
     {
@@ -167,7 +167,7 @@ public class RadiationZone
                 Shape = ParticleSystemShapeType.Circle,
                 ShapeRadius = radius,
                 Loop = true,
-                MaxScreenSize = LightFlickerRange,
+                MaxScreenSize = 0.45f,
                 Grow = true,
                 StartColor = Color.white,
                 MaxParticles = HazeMaxParticles
@@ -191,7 +191,7 @@ public class RadiationZone
                 Shape = ParticleSystemShapeType.Circle,
                 ShapeRadius = radius,
                 Loop = true,
-                MaxScreenSize = SicknessParticleLife,
+                MaxScreenSize = 0.08f,
                 StartColor = SparkColor,
                 MaxParticles = SparkMaxParticles
             },
@@ -210,7 +210,7 @@ public class RadiationZone
                 MaxSize = SicknessSize,
                 Lifetime = SicknessParticleLife,
                 Rate = 0f,
-                MaxScreenSize = SparkBaseRate,
+                MaxScreenSize = 10f,
                 Shape = ParticleSystemShapeType.Sphere,
                 ShapeRadius = 0.001f,
                 StartColor = SicknessColor,
@@ -457,7 +457,7 @@ public class RadiationZone
                 collider,
                 collider.bounds.center + Vector3.down,
                 Vector3.up,
-                damage * dose * 0.5f);
+                damage * dose * DamageTickSeconds);
         }
     }
 

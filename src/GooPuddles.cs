@@ -34,7 +34,7 @@ public static class GooPuddles
     /// <summary>
     /// Both gradient stops are the same colour, so drops keep one colour over their life.
     /// </summary>
-    private static readonly Color[] GooTint = { new Color(0.015f, 0.012f, 0.01f, 1f), new Color(0.015f, 0.012f, 0.01f, 1f) };
+    private static readonly Color[] GooTint = { GooColor, GooColor };
     public static Color[] DropTint => GooTint;
     private static readonly Color[] SteamTint =
     {
@@ -242,8 +242,8 @@ public static class GooPuddles
         if (!puddle.DamagesNpcs || !BreathSettings.DamageEnabled.Value)
             return;
 
-        float at = BreathSettings.GooNpcBurnPerSecond.Value * heat * DamageTickSeconds;
-        if (at <= 0f)
+        float npcDamage = BreathSettings.GooNpcBurnPerSecond.Value * heat * DamageTickSeconds;
+        if (npcDamage <= 0f)
             return;
 
         Vector3 playerPos = head != null ? head.position : source;
@@ -259,7 +259,7 @@ public static class GooPuddles
 
             // Every overlapping collider gets its own attack, so a body with several colliders
             // inside the radius takes one attack per collider.
-            Combat.SendAttack(collider, puddle.Center, puddle.Normal, at);
+            Combat.SendAttack(collider, puddle.Center, puddle.Normal, npcDamage);
             puddle.SizzleUntil = time + SizzleSeconds;
         }
     }
@@ -304,7 +304,7 @@ public static class GooPuddles
         // Turned about so the steam rises out of the surface rather than into it.
         steam.transform.localRotation = Quaternion.Euler(180f, 0f, 0f);
         ParticleFx.AddSpin(steam, 0.5f);
-        ParticleFx.AddTurbulence(steam, DamageLift, 0.6f, 0.6f);
+        ParticleFx.AddTurbulence(steam, 0.35f, 0.6f, 0.6f);
         Visuals.SetPlaying(steam, true);
 
         Puddle puddle = new Puddle

@@ -231,7 +231,7 @@ public class ShinSequence
         // Lie flat along the floor rather than facing the camera.
         groundGlowParticles.GetComponent<ParticleSystemRenderer>().renderMode = ParticleSystemRenderMode.HorizontalBillboard;
 
-        gasLight = Visuals.CreateLight(root.transform, "ShinGasLight", LightHeight);
+        gasLight = Visuals.CreateLight(root.transform, "ShinGasLight", MinGasLightRange);
         gasLight.color = GasLightColor;
         gasLight.transform.position = origin + Vector3.up * GasLightHeight;
         fireLight = Visuals.CreateLight(root.transform, "ShinFireLight", this.radius * FireLightRangeFactor);
@@ -253,10 +253,10 @@ public class ShinSequence
         {
             // At a 20 m radius the area is about 1257 m², and 0.045 of that is about 57, so the 60
             // floor applies. At 50 m it is about 353, and the 1000 ceiling is reached near 84 m.
-            float density = Mathf.Clamp(Mathf.PI * currentRadius * currentRadius * GasAreaFactor, MinGasRate, MaxGasRate) * BreathSettings.ShinParticleDensity.Value;
+            float gasRate = Mathf.Clamp(Mathf.PI * currentRadius * currentRadius * GasAreaFactor, MinGasRate, MaxGasRate) * BreathSettings.ShinParticleDensity.Value;
             // The 3 m floor keeps puffs from all landing on the origin while the eased radius is
             // still near zero.
-            SpawnGas(Mathf.Max(MinSpawnRadius, currentRadius), density * deltaTime);
+            SpawnGas(Mathf.Max(MinSpawnRadius, currentRadius), gasRate * deltaTime);
             fireLight.intensity = 0f;
         }
         else
@@ -414,9 +414,9 @@ public class ShinSequence
         // Strength is the lesser of a 1.5 s rise and a fall over the last 5 s, so full strength
         // needs a fire of at least 6.5 s. At the 1 s minimum the two ramps cross at about 0.23 s,
         // and strength peaks near 0.15.
-        float riseIn = Mathf.Clamp01(fireAge / FireFadeInSeconds);
-        float riseOut = Mathf.Clamp01((fireSeconds - fireAge) / FireFadeOutSeconds);
-        float strength = Mathf.Min(riseIn, riseOut);
+        float fadeIn = Mathf.Clamp01(fireAge / FireFadeInSeconds);
+        float fadeOut = Mathf.Clamp01((fireSeconds - fireAge) / FireFadeOutSeconds);
+        float strength = Mathf.Min(fadeIn, fadeOut);
         // A hard cut once the fire's time is up.
         if (fireAge > fireSeconds) strength = 0f;
         // The fire spreads over its own fixed 3 s, whatever the gas spread time was. It starts
@@ -535,7 +535,7 @@ public class ShinSequence
         AnimationCurve shape = new AnimationCurve();
         shape.AddKey(0f, TongueSizeStart);
         shape.AddKey(TongueSizePeakAt, 1f);
-        shape.AddKey(1f, 0.2f);
+        shape.AddKey(1f, TongueSizeEnd);
         ParticleSystem.SizeOverLifetimeModule sizeModule = system.sizeOverLifetime;
         sizeModule.enabled = true;
         // Separate axes let the tongue be narrower than it is tall. Width is 0.45 of height, so a

@@ -461,13 +461,13 @@ public class BiteAttack
             stageTimer = PlayerPulseSeconds;
 
             // The pulse carries the full damage and push, spread over its length.
-            float width = BreathSettings.BitePlayerDamagePercent.Value / PlayerPulseSeconds;
+            float damage = BreathSettings.BitePlayerDamagePercent.Value / PlayerPulseSeconds;
             // For a percent of 40 the rate above is 40 / 0.45 ≈ 88.9. The push is scaled the same
             // way.
             float push = BreathSettings.BitePlayerPush.Value / PlayerPulseSeconds;
 
             // The end sits 1.5 past the target's center along the throw direction.
-            SetActor(local, mouth, targetCenter + direction * 1.5f, PulseWidth, width, push, true);
+            SetActor(local, mouth, targetCenter + direction * 1.5f, PulseWidth, damage, push, true);
         }
     }
 

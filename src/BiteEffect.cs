@@ -172,15 +172,15 @@ namespace AtomicBreathMod
             float angle;
             if (shown)
             {
-                float open = Mathf.Clamp01((time - shownTime) / SnapSeconds);
-                float quiver = open >= 1f
+                float closing = Mathf.Clamp01((time - shownTime) / SnapSeconds);
+                float quiver = closing >= 1f
                     ? Mathf.Sin(time * QuiverHz * Mathf.PI * 2f) * QuiverDegrees : 0f;
-                angle = Mathf.Lerp(OpenAngle, ClosedAngle, open) + Mathf.Abs(quiver);
+                angle = Mathf.Lerp(OpenAngle, ClosedAngle, closing) + Mathf.Abs(quiver);
             }
             else
             {
-                float dt = Mathf.Clamp01((time - hiddenTime) / OpenSeconds);
-                angle = Mathf.Lerp(ClosedAngle, OpenAngle, dt);
+                float opening = Mathf.Clamp01((time - hiddenTime) / OpenSeconds);
+                angle = Mathf.Lerp(ClosedAngle, OpenAngle, opening);
             }
             DrawJaws(mouth, aim, angle, Mathf.Max(0.2f, scale));
             // the drool starts ahead of the mouth and falls straight down
@@ -191,18 +191,18 @@ namespace AtomicBreathMod
         private void DrawJaws(Vector3 mouth, Vector3 aim, float angleDegrees, float scale)
         {
             Vector3 axis = aim.sqrMagnitude > 0.0001f ? aim.normalized : Vector3.forward;
-            Vector3 tangentStarboard = Vector3.ProjectOnPlane(Vector3.up, axis);
-            if (tangentStarboard.sqrMagnitude < 0.001f)
+            Vector3 up = Vector3.ProjectOnPlane(Vector3.up, axis);
+            if (up.sqrMagnitude < 0.001f)
             {
-                tangentStarboard = Vector3.ProjectOnPlane(Vector3.forward, axis);
+                up = Vector3.ProjectOnPlane(Vector3.forward, axis);
             }
-            tangentStarboard.Normalize();
-            Vector3 tangentUp = Vector3.Cross(tangentStarboard, axis).normalized;
+            up.Normalize();
+            Vector3 side = Vector3.Cross(up, axis).normalized;
             Vector3 hinge = mouth - axis * (HingeBack * scale);
 
-            DrawJaw(hinge, axis, tangentStarboard, tangentUp, angleDegrees, scale, 1f,
+            DrawJaw(hinge, axis, up, side, angleDegrees, scale, 1f,
                 upperGum, upperTeeth);
-            DrawJaw(hinge, axis, tangentStarboard, tangentUp, angleDegrees, scale, -1f,
+            DrawJaw(hinge, axis, up, side, angleDegrees, scale, -1f,
                 lowerGum, lowerTeeth);
         }
 
@@ -228,7 +228,7 @@ namespace AtomicBreathMod
                 bool fang = t == 2 || t == TeethPerJaw - 3;
                 // fangs stick out further; side teeth are shorter
                 float length = ToothLength * scale
-                    * (0.65f + ShortBiteSeconds * Mathf.Abs(Mathf.Cos(swing)))
+                    * (0.65f + 0.35f * Mathf.Abs(Mathf.Cos(swing)))
                     * (fang ? FangBoost : 1f);
                 gumPoints[t] = arc;
                 teethPoints[t * 2] = arc;

@@ -144,8 +144,8 @@ public class ClashEffect
 
         // When the axis is nearly vertical its cross with world up is near zero and LookRotation
         // would get no usable direction, so world right stands in.
-        Vector3 up = Vector3.Cross(across, Vector3.up).sqrMagnitude > 0.01f ? Vector3.Cross(across, Vector3.up) : Vector3.right;
-        sparksA.transform.rotation = Quaternion.LookRotation(up);
+        Vector3 side = Vector3.Cross(across, Vector3.up).sqrMagnitude > 0.01f ? Vector3.Cross(across, Vector3.up) : Vector3.right;
+        sparksA.transform.rotation = Quaternion.LookRotation(side);
         // The two spark cones face opposite ways, spraying out to the sides of the beam axis.
         sparksB.transform.rotation = Quaternion.LookRotation(-sparksA.transform.forward);
         // EmissionModule is a struct, but it writes through to the particle system, so setting the
@@ -197,7 +197,7 @@ public class ClashEffect
         }
         side.Normalize();
         Vector3 binormal = Vector3.Cross(side, axis);
-        const float Tau = 2f * 3.1415927f;
+        const float Tau = 2f * Mathf.PI;
         for (int index = 0; index < rings.Length; index++)
         {
             // Each ring repeats every 0.55 s, and the second is offset half a cycle, so one is
@@ -205,11 +205,11 @@ public class ClashEffect
             float phase = Mathf.Repeat(time / RingCycleSeconds + index * 0.5f, 1f);
             // Radius grows from 0.5 to 5 × (0.6 + strength): 3 at strength 0, 8 at strength 1.
             float radius = Mathf.Lerp(0.5f, RingMaxRadius * (0.6f + strength), phase);
-            for (int point_index = 0; point_index < RingPoints; point_index++)
+            for (int pointIndex = 0; pointIndex < RingPoints; pointIndex++)
             {
                 // Dividing by RingPoints − 1 puts the last point on the first, closing the circle.
-                float angle = point_index / (float)(RingPoints - 1) * Tau;
-                ringPoints[point_index] = point + (side * Mathf.Cos(angle) + binormal * Mathf.Sin(angle)) * radius;
+                float angle = pointIndex / (float)(RingPoints - 1) * Tau;
+                ringPoints[pointIndex] = point + (side * Mathf.Cos(angle) + binormal * Mathf.Sin(angle)) * radius;
             }
             rings[index].SetPositions(ringPoints);
             rings[index].widthMultiplier = 0.5f + 0.7f * (1f - phase);

@@ -115,12 +115,12 @@ public static class ClashManager
         UpdateBlasts(deltaTime);
 
         enabled = BreathSettings.ClashEnabled.Value;
-        for (int outer_index = 0; outer_index < actors.Count; outer_index++)
+        for (int outerIndex = 0; outerIndex < actors.Count; outerIndex++)
         {
-            for (int inner_index = outer_index + 1; inner_index < actors.Count; inner_index++)
+            for (int innerIndex = outerIndex + 1; innerIndex < actors.Count; innerIndex++)
             {
-                BeamActor first = actors[outer_index];
-                BeamActor second = actors[inner_index];
+                BeamActor first = actors[outerIndex];
+                BeamActor second = actors[innerIndex];
                 BeamActor low = first.Id <= second.Id ? first : second;
                 BeamActor high = ReferenceEquals(low, first) ? second : first;
                 int key = low.Id * PairKeyMultiplier + high.Id;
@@ -420,9 +420,9 @@ public static class ClashManager
         // that are both straight and nearly anti-parallel once the facing test
         // above has passed.
         Vector3 toB = startB - startA;
-        float lengthATo = toB.magnitude;
+        float gap = toB.magnitude;
         // Sources closer than 1.5 units cannot hold a clash between them.
-        if (lengthATo < 1.5f)
+        if (gap < 1.5f)
         {
             return false;
         }
@@ -435,9 +435,9 @@ public static class ClashManager
         }
 
         // Perpendicular distances of each source from the other beam's line.
-        float farApart = (startB - (startA + directionA * reachingB)).magnitude;
-        float awayBack = (startA - (startB + directionB * reachingA)).magnitude;
-        if (Mathf.Max(farApart, awayBack) > radius)
+        float offsetBFromA = (startB - (startA + directionA * reachingB)).magnitude;
+        float offsetAFromB = (startA - (startB + directionB * reachingA)).magnitude;
+        if (Mathf.Max(offsetBFromA, offsetAFromB) > radius)
         {
             return false;
         }
@@ -446,7 +446,7 @@ public static class ClashManager
         // two sources, the beams never meet. Without this, beams far out of
         // each other's reach still pass the facing and closeness tests above
         // whenever they sit on the same line, and would "clash" mid-air.
-        if (lengthA + lengthB < lengthATo)
+        if (lengthA + lengthB < gap)
         {
             return false;
         }
@@ -455,11 +455,11 @@ public static class ClashManager
         // clamped back onto the real segments, averaged rather than treated as
         // a single exact intersection since these are ray-shaped beams rather
         // than true lines.
-        float reachingBClamped = Mathf.Clamp(lengthATo * 0.5f, Mathf.Max(0f, lengthATo - lengthB), lengthA);
-        Vector3 nearestOnA = startA + directionA * reachingBClamped;
+        float alongA = Mathf.Clamp(gap * 0.5f, Mathf.Max(0f, gap - lengthB), lengthA);
+        Vector3 nearestOnA = startA + directionA * alongA;
         // B's distance is the gap minus A's, which holds because the beams face nearly opposite
         // each other.
-        Vector3 nearestOnB = startB + directionB * (lengthATo - reachingBClamped);
+        Vector3 nearestOnB = startB + directionB * (gap - alongA);
         point = (nearestOnA + nearestOnB) * 0.5f;
         return true;
     }

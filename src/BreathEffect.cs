@@ -235,34 +235,34 @@ namespace AtomicBreathMod
 
             // The local player's own effect gets a smaller on-screen cap (0.09 of the view) than
             // other players' effects (0.22).
-            float sparkCap = isLocal ? LocalMuzzleScreenCap : RemoteMuzzleScreenCap;
+            float muzzleScreenCap = isLocal ? LocalMuzzleScreenCap : RemoteMuzzleScreenCap;
 
             chargeParticles = Visuals.CreateSystem(root.transform, "Charge", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = 0.06f, MaxSize = RemoteMuzzleScreenCap, Lifetime = GooControlForward,
+                new SystemSpec { MinSize = 0.06f, MaxSize = 0.22f, Lifetime = 0.55f,
                     MinSpeed = -1.9f, MaxSpeed = -1.1f, Rate = ChargeMinRate, Shape = ParticleSystemShapeType.Sphere,
                     ShapeRadius = 0.95f, MaxScreenSize = 0.04f });
             // Emits from the outer 15% of the sphere. With the negative speeds, particles start
             // near the shell and travel inward.
             var chargeParticlesShape = chargeParticles.shape;
-            chargeParticlesShape.radiusThickness = HeatBrightenAmount;
+            chargeParticlesShape.radiusThickness = 0.15f;
 
             chargeOrb = Visuals.CreateSystem(root.transform, "ChargeOrb", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = MuzzleRingCycleSeconds, MaxSize = 0.35f, Lifetime = WiggleAmount,
+                new SystemSpec { MinSize = 0.28f, MaxSize = 0.35f, Lifetime = 0.12f,
                     MinSpeed = 0f, MaxSpeed = 0.05f, Rate = 40f, Shape = ParticleSystemShapeType.Sphere,
-                    ShapeRadius = 0.01f, MaxScreenSize = sparkCap });
+                    ShapeRadius = 0.01f, MaxScreenSize = muzzleScreenCap });
 
             auraParticles = Visuals.CreateSystem(auraRoot.transform, "Aura", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = HeatBrightenAmount, MaxSize = 0.5f, Lifetime = MuzzleRingMaxRadius,
+                new SystemSpec { MinSize = 0.15f, MaxSize = 0.5f, Lifetime = 1.1f,
                     MinSpeed = 0.2f, MaxSpeed = 0.9f, Rate = 0f, Shape = ParticleSystemShapeType.Sphere,
                     ShapeRadius = 0.45f, MaxScreenSize = 0.06f, Gravity = -0.08f });
 
             beamWisps = Visuals.CreateSystem(root.transform, "BeamWisps", Visuals.GlowMaterial,
                 new SystemSpec { MinSize = 0.2f, MaxSize = 0.5f, Lifetime = 1f, MinSpeed = BeamParticleSpeed,
                     MaxSpeed = BeamParticleSpeed, Rate = 260f, Shape = ParticleSystemShapeType.Cone,
-                    ShapeRadius = 0.1f, ConeAngle = JetFireScroll, MaxScreenSize = 0.035f });
+                    ShapeRadius = 0.1f, ConeAngle = 1.5f, MaxScreenSize = 0.035f });
 
             beamEmbers = Visuals.CreateSystem(root.transform, "BeamEmbers", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = 0.04f, MaxSize = 0.13f, Lifetime = HaloBeamWidth, MinSpeed = 0.6f,
+                new SystemSpec { MinSize = 0.04f, MaxSize = 0.13f, Lifetime = 1.3f, MinSpeed = 0.6f,
                     MaxSpeed = 2.4f, Rate = 0f, Gravity = 0.35f, Shape = ParticleSystemShapeType.Box,
                     ShapeScale = new Vector3(0.6f, 0.6f, 10f), MaxScreenSize = 0.02f });
             // Turning the system -90° about X lays the box's Y axis along root's forward and
@@ -271,30 +271,30 @@ namespace AtomicBreathMod
             beamEmbers.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
 
             muzzleFlare = Visuals.CreateSystem(root.transform, "MuzzleFlare", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = MuzzleRingMaxRadius, MaxSize = HeatWiggleBoost, Lifetime = 0.14f,
-                    MinSpeed = 0f, MaxSpeed = 0.2f, Rate = GooSplashRate, Shape = ParticleSystemShapeType.Sphere,
-                    ShapeRadius = 0.02f, MaxScreenSize = sparkCap });
+                new SystemSpec { MinSize = 1.1f, MaxSize = 1.8f, Lifetime = 0.14f,
+                    MinSpeed = 0f, MaxSpeed = 0.2f, Rate = 45f, Shape = ParticleSystemShapeType.Sphere,
+                    ShapeRadius = 0.02f, MaxScreenSize = muzzleScreenCap });
 
             muzzleSparks = Visuals.CreateSystem(root.transform, "MuzzleSparks", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = 0.03f, MaxSize = LocalMuzzleScreenCap, Lifetime = GooControlForward,
-                    MinSpeed = 3f, MaxSpeed = 9f, Rate = ChargeMinRate, Gravity = 0.5f,
+                new SystemSpec { MinSize = 0.03f, MaxSize = 0.09f, Lifetime = 0.55f,
+                    MinSpeed = 3f, MaxSpeed = 9f, Rate = 90f, Gravity = 0.5f,
                     Shape = ParticleSystemShapeType.Cone, ShapeRadius = 0.05f, ConeAngle = 65f, MaxScreenSize = 0.015f });
 
             impactOrb = Visuals.CreateSystem(root.transform, "ImpactOrb", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = JetFireMinSize, MaxSize = 3.6f, Lifetime = 0.16f, MinSpeed = 0f,
+                new SystemSpec { MinSize = 2.2f, MaxSize = 3.6f, Lifetime = 0.16f, MinSpeed = 0f,
                     MaxSpeed = 0.3f, Rate = 40f, Shape = ParticleSystemShapeType.Sphere, ShapeRadius = 0.05f,
                     MaxScreenSize = 0.3f });
 
             impactSparks = Visuals.CreateSystem(root.transform, "ImpactSparks", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = 0.06f, MaxSize = 0.18f, Lifetime = HeatLightBoost, MinSpeed = 8f,
-                    MaxSpeed = JetFireMaxSpeed, Rate = 320f, Gravity = 0.9f, Shape = ParticleSystemShapeType.Cone,
-                    ShapeRadius = 0.2f, ConeAngle = GooSplashRate, MaxScreenSize = 0.02f });
+                new SystemSpec { MinSize = 0.06f, MaxSize = 0.18f, Lifetime = 1.4f, MinSpeed = 8f,
+                    MaxSpeed = 32f, Rate = 320f, Gravity = 0.9f, Shape = ParticleSystemShapeType.Cone,
+                    ShapeRadius = 0.2f, ConeAngle = 45f, MaxScreenSize = 0.02f });
 
             impactChunks = VisualsPlus.Create(root.transform, "ImpactChunks", Visuals.GlowMaterial,
-                new SystemSpec { MinSize = 0.14f, MaxSize = 0.4f, Lifetime = JetFireMinSize, MinSpeed = 8f,
-                    MaxSpeed = JetSmokeMaxSpeed, Rate = 140f, Gravity = JetFireScroll, Shape = ParticleSystemShapeType.Cone,
+                new SystemSpec { MinSize = 0.14f, MaxSize = 0.4f, Lifetime = 2.2f, MinSpeed = 8f,
+                    MaxSpeed = 24f, Rate = 140f, Gravity = 1.5f, Shape = ParticleSystemShapeType.Cone,
                     ShapeRadius = 0.25f, ConeAngle = 60f, MaxScreenSize = 0.03f },
-                new[] { Color.white, MoltenColor, new Color(0.5f, WiggleAmount, 0.02f, 0.8f) }, 0.02f);
+                new[] { Color.white, MoltenColor, new Color(0.5f, 0.12f, 0.02f, 0.8f) }, 0.02f);
             // Stretched billboards lengthen with speed, so fast chunks streak. At 24 m/s,
             // velocityScale adds 0.72 to the 1.6 length factor.
             ParticleSystemRenderer chunkRenderer = impactChunks.GetComponent<ParticleSystemRenderer>();
@@ -303,27 +303,27 @@ namespace AtomicBreathMod
             chunkRenderer.lengthScale = 1.6f;
 
             impactSmoke = Visuals.CreateSystem(root.transform, "ImpactSmoke", Visuals.SmokeMaterial,
-                new SystemSpec { MinSize = 1.2f, MaxSize = 3.2f, Lifetime = 4.5f, MinSpeed = JetFireScroll,
-                    MaxSpeed = 4.5f, Rate = ChargeMinRate, Gravity = -0.08f, Shape = ParticleSystemShapeType.Cone,
+                new SystemSpec { MinSize = 1.2f, MaxSize = 3.2f, Lifetime = 4.5f, MinSpeed = 1.5f,
+                    MaxSpeed = 4.5f, Rate = 90f, Gravity = -0.08f, Shape = ParticleSystemShapeType.Cone,
                     ShapeRadius = 0.4f, ConeAngle = 55f, MaxScreenSize = 0.2f, Grow = true,
-                    StartColor = new Color(WiggleAmount, 0.11f, 0.1f, 0.8f) });
+                    StartColor = new Color(0.12f, 0.11f, 0.1f, 0.8f) });
             ParticleFx.AddSpin(impactSmoke, 0.6f);
             ParticleFx.AddTurbulence(impactSmoke, 1.2f, 0.25f, 0.6f);
 
             impactFire = VisualsPlus.Create(root.transform, "ImpactFire", ParticleFx.HotFirePuffMaterial,
-                new SystemSpec { MinSize = 0.9f, MaxSize = 2.4f, Lifetime = MuzzleRingMaxRadius, MinSpeed = 2f,
+                new SystemSpec { MinSize = 0.9f, MaxSize = 2.4f, Lifetime = 1.1f, MinSpeed = 2f,
                     MaxSpeed = 6f, Rate = 110f, Gravity = -0.5f, Shape = ParticleSystemShapeType.Cone,
                     ShapeRadius = 0.35f, ConeAngle = 60f, MaxScreenSize = 0.25f, StartColor = Color.white },
-                new[] { Color.white, Color.white, new Color(0.7f, 0.35f, HeatBrightenAmount, 0.4f) }, 0.05f);
-            ParticleFx.AddSpin(impactFire, JetFireScroll);
-            ParticleFx.AddTurbulence(impactFire, 2.5f, 0.6f, JetFireScroll);
+                new[] { Color.white, Color.white, new Color(0.7f, 0.35f, 0.15f, 0.4f) }, 0.05f);
+            ParticleFx.AddSpin(impactFire, 1.5f);
+            ParticleFx.AddTurbulence(impactFire, 2.5f, 0.6f, 1.5f);
             ParticleFx.SetSizeCurve(impactFire, 0.5f, 0.35f, 0.3f);
 
             impactDebris = VisualsPlus.Create(root.transform, "ImpactDebris", ParticleFx.SmokePuffMaterial,
-                new SystemSpec { MinSize = WiggleAmount, MaxSize = 0.45f, Lifetime = 3f, MinSpeed = 6f,
-                    MaxSpeed = 20f, Rate = ChargeMinRate, Gravity = HeatWiggleBoost, Shape = ParticleSystemShapeType.Cone,
+                new SystemSpec { MinSize = 0.12f, MaxSize = 0.45f, Lifetime = 3f, MinSpeed = 6f,
+                    MaxSpeed = 20f, Rate = 90f, Gravity = 1.8f, Shape = ParticleSystemShapeType.Cone,
                     ShapeRadius = 0.3f, ConeAngle = 65f, MaxScreenSize = 0.04f, FadeOut = false,
-                    StartColor = new Color(0.1f, LocalMuzzleScreenCap, 0.08f, 1f) },
+                    StartColor = new Color(0.1f, 0.09f, 0.08f, 1f) },
                 null, 0.02f);
             ParticleFx.AddSpin(impactDebris, 6f);
             ParticleFx.SetStretched(impactDebris, 1.2f, 0.02f);
@@ -339,17 +339,17 @@ namespace AtomicBreathMod
                 new SystemSpec { MinSize = 0.3f, MaxSize = 0.9f, Lifetime = 3f, MinSpeed = 0.25f, MaxSpeed = 0.9f,
                     Rate = 35f, Shape = ParticleSystemShapeType.Cone, ShapeRadius = 0.04f, ConeAngle = 20f,
                     MaxScreenSize = 0.1f, Gravity = -0.03f, Grow = true,
-                    StartColor = new Color(0.45f, 0.45f, 0.5f, MuzzleRingCycleSeconds) });
+                    StartColor = new Color(0.45f, 0.45f, 0.5f, 0.28f) });
 
             flameJet = VisualsPlus.Create(root.transform, "ShinFlameJet", ParticleFx.HotFirePuffMaterial,
-                new SystemSpec { MinSize = JetFireMinSize, MaxSize = JetFireMaxSize, Lifetime = 1.6f, MinSpeed = 18f,
+                new SystemSpec { MinSize = JetFireMinSize, MaxSize = JetFireMaxSize, Lifetime = JetFireLifetime, MinSpeed = JetFireMinSpeed,
                     MaxSpeed = JetFireMaxSpeed, Rate = 0f, Gravity = JetFireBuoyancy, Shape = ParticleSystemShapeType.Cone,
-                    ShapeRadius = 0.35f, ConeAngle = 10f, MaxScreenSize = 0.8f, StartColor = Color.white,
+                    ShapeRadius = JetFireNozzleRadius, ConeAngle = JetFireConeAngle, MaxScreenSize = JetFireMaxScreenSize, StartColor = Color.white,
                     MaxParticles = JetFireMaxParticles },
                 JetFireTint, 0.04f);
-            ParticleFx.AddSpin(flameJet, 2f);
-            ParticleFx.AddTurbulence(flameJet, 3f, 0.35f, JetFireScroll);
-            ParticleFx.SetSizeCurve(flameJet, 0.35f, 0.45f, MuzzleRingMaxRadius);
+            ParticleFx.AddSpin(flameJet, JetFireSpin);
+            ParticleFx.AddTurbulence(flameJet, JetFireTurbulence, JetFireFrequency, JetFireScroll);
+            ParticleFx.SetSizeCurve(flameJet, 0.35f, 0.45f, 1.1f);
 
             flameJetSmoke = VisualsPlus.Create(root.transform, "ShinFlameJetSmoke", ParticleFx.SmokePuffMaterial,
                 new SystemSpec { MinSize = JetSmokeMinSize, MaxSize = JetSmokeMaxSize, Lifetime = JetSmokeLifetime,
@@ -365,23 +365,23 @@ namespace AtomicBreathMod
             gooStrand = CreateGooLine("GooStrand");
             gooSplash = VisualsPlus.Create(root.transform, "GooSplash", GooPuddles.BlobMaterial,
                 new SystemSpec { MinSize = 0.08f, MaxSize = 0.24f, Lifetime = 0.9f, MinSpeed = 0.8f,
-                    MaxSpeed = JetFireMinSize, Rate = 0f, Gravity = 1.2f, Shape = ParticleSystemShapeType.Cone,
+                    MaxSpeed = 2.2f, Rate = 0f, Gravity = 1.2f, Shape = ParticleSystemShapeType.Cone,
                     ShapeRadius = 0.1f, ConeAngle = 55f, MaxScreenSize = 0.1f, FadeOut = false,
                     StartColor = Color.white, MaxParticles = 200 },
                 GooPuddles.DropTint, 0.01f);
             ParticleFx.AddSpin(gooSplash, 3f);
             gooDrips = VisualsPlus.Create(root.transform, "GooDrips", GooPuddles.BlobMaterial,
-                new SystemSpec { MinSize = 0.05f, MaxSize = 0.13f, Lifetime = HeatLightBoost, MinSpeed = 0.05f,
+                new SystemSpec { MinSize = 0.05f, MaxSize = 0.13f, Lifetime = 1.4f, MinSpeed = 0.05f,
                     MaxSpeed = 0.4f, Rate = GooDripRate, Gravity = 1f, Shape = ParticleSystemShapeType.Sphere,
-                    ShapeRadius = TravelRingWidth, MaxScreenSize = 0.08f, FadeOut = false, StartColor = Color.white,
+                    ShapeRadius = 0.07f, MaxScreenSize = 0.08f, FadeOut = false, StartColor = Color.white,
                     MaxParticles = 120 },
                 GooPuddles.DropTint, 0.01f);
-            ParticleFx.SetStretched(gooDrips, HeatWiggleBoost, WiggleAmount);
+            ParticleFx.SetStretched(gooDrips, 1.8f, 0.12f);
 
             ownedByLocalPlayer = isLocal;
 
             mouthLight = Visuals.CreateLight(root.transform, "MouthGlow", 7f);
-            impactLight = Visuals.CreateLight(root.transform, "ImpactGlow", WiggleSpeed);
+            impactLight = Visuals.CreateLight(root.transform, "ImpactGlow", 22f);
             auraLight = Visuals.CreateLight(auraRoot.transform, "AuraGlow", 4f);
 
             // With the aura root inactive, SetAura returns at once on every call.
@@ -473,12 +473,12 @@ namespace AtomicBreathMod
                 Visuals.SetPlaying(chargeOrb, false);
                 Visuals.SetPlaying(gooDrips, true);
                 var gooDripsEmission = gooDrips.emission;
-                gooDripsEmission.rateOverTime = GooDripRate * (0.3f + JetFireScroll * level);
+                gooDripsEmission.rateOverTime = GooDripRate * (0.3f + 1.5f * level);
                 mouthLight.intensity = 0f;
                 return;
             }
             // ±12% wobble whose speed rises from 10 to 30 rad/s with level.
-            float wobble = 1f + WiggleAmount * Mathf.Sin(Time.time * (10f + 20f * level));
+            float wobble = 1f + 0.12f * Mathf.Sin(Time.time * (10f + 20f * level));
             var main = chargeOrb.main;
             // Size is 0.1225 at level 0 and 0.6825 at level 1, before wobble. The smallest
             // particle is 80% of that.
@@ -488,10 +488,10 @@ namespace AtomicBreathMod
             chargeParticlesEmission.rateOverTime = Mathf.Lerp(ChargeMinRate, ChargeMaxRate, level);
             // Negative speeds pull particles inward. At level 1 they move at 2.6 to 4.4 m/s.
             var chargeParticlesMain = chargeParticles.main;
-            chargeParticlesMain.startSpeed = new ParticleSystem.MinMaxCurve(-1.9f - 2.5f * level, -1.1f - JetFireScroll * level);
+            chargeParticlesMain.startSpeed = new ParticleSystem.MinMaxCurve(-1.9f - 2.5f * level, -1.1f - 1.5f * level);
             // Intensity is 2 at level 0 and about 14 at level 1 (adds 12 × level² × wobble). Range
             // goes from 4 m to 10 m.
-            mouthLight.intensity = 2f + JetSmokeMinSpeed * level * level * wobble;
+            mouthLight.intensity = 2f + 12f * level * level * wobble;
             mouthLight.range = 4f + 6f * level;
         }
 
@@ -649,16 +649,16 @@ namespace AtomicBreathMod
             gooStrand.widthMultiplier = GooStrandWidth * widen;
             // A different time rate and seed keep the strand's thickness changes out of step with
             // the ribbon's.
-            gooStrand.widthCurve = BuildGooWidthCurve(time * HaloBeamWidth + 5f, seed + 11f);
+            gooStrand.widthCurve = BuildGooWidthCurve(time * 1.3f + 5f, seed + 11f);
             // end - control is the curve's direction at the end point. If the end sits on the
             // control point, the straight span is used instead.
-            Vector3 normal = end - control;
-            if (normal.sqrMagnitude < 0.0001f)
-                normal = span;
-            normal.Normalize();
+            Vector3 arrival = end - control;
+            if (arrival.sqrMagnitude < 0.0001f)
+                arrival = span;
+            arrival.Normalize();
             // Subtracting the incoming direction from up tilts the splash back and upward, away
             // from where the stream lands.
-            Vector3 splashNormal = (Vector3.up - normal).normalized;
+            Vector3 splashNormal = (Vector3.up - arrival).normalized;
             gooSplash.transform.position = end;
             gooSplash.transform.rotation = Quaternion.LookRotation(splashNormal);
             var gooSplashEmission = gooSplash.emission;
@@ -672,7 +672,7 @@ namespace AtomicBreathMod
             if (time >= nextDecalTime)
             {
                 nextDecalTime = time + GooSplatIntervalSeconds;
-                GooPuddles.Touch(emitterKey, end, normal, widthScale, ownedByLocalPlayer);
+                GooPuddles.Touch(emitterKey, end, arrival, widthScale, ownedByLocalPlayer);
             }
         }
 
@@ -840,7 +840,7 @@ namespace AtomicBreathMod
             var beamEmbersEmission = beamEmbers.emission;
             beamEmbersEmission.rateOverTime = simple ? 0f : Mathf.Min(EmberMaxRate, beamLength * EmberRatePerMeter * Mathf.Max(0.5f, widthScale));
             var muzzleFlareMain = muzzleFlare.main;
-            muzzleFlareMain.startSize = new ParticleSystem.MinMaxCurve(MuzzleRingMaxRadius * widthScale * glow, HeatWiggleBoost * widthScale * glow);
+            muzzleFlareMain.startSize = new ParticleSystem.MinMaxCurve(1.1f * widthScale * glow, 1.8f * widthScale * glow);
 
             // Ranges from 0.75 to 1. |sin(π·11·t)| peaks 11 times a second.
             float strobe = 0.75f + 0.25f * Mathf.Abs(Mathf.Sin(time * ImpactStrobeHz * Mathf.PI));
@@ -861,7 +861,7 @@ namespace AtomicBreathMod
             // The beam term is 14 × flicker × glow (×1.4 with heat), plus up to 26 from the flame
             // jet. Range is 7 m, rising to 21 m at full jet.
             mouthLight.intensity = 14f * flicker * glow * (realisticHeat ? HeatLightBoost : 1f) + JetLightIntensity * flameJetLevel * flicker;
-            mouthLight.range = 7f + 14f * flameJetLevel;
+            mouthLight.range = 7f + JetLightRange * flameJetLevel;
             impactLight.intensity = 34f * flicker * glow * strobe * (realisticHeat ? HeatLightBoost : 1f);
             impactLight.range = 22f + 10f * widthScale;
 
@@ -941,7 +941,7 @@ namespace AtomicBreathMod
             // alpha to 0. It sits 0.2 m back from the hit point.
             float phase = Mathf.Repeat(time, RingCycleSeconds) / RingCycleSeconds;
             float radius = Mathf.Lerp(RingMinRadius, RingMaxRadius, Visuals.EaseOut(phase)) * widthScale;
-            DrawRing(impactRing, end - forward * 0.2f, right, up, radius, WiggleAmount * widthScale, glowColor, (1f - phase) * 0.9f);
+            DrawRing(impactRing, end - forward * 0.2f, right, up, radius, 0.12f * widthScale, glowColor, (1f - phase) * 0.9f);
         }
 
         private void UpdateMuzzleRing(Vector3 start, Vector3 forward, Vector3 right, Vector3 up, float time, float widthScale)
@@ -953,8 +953,8 @@ namespace AtomicBreathMod
             float phase = Mathf.Repeat(time, MuzzleRingCycleSeconds) / MuzzleRingCycleSeconds;
             // Grows from 0.12 to 1.1 × widthScale and drifts from 0.15 to 0.65 m ahead of the
             // mouth over 0.28 s.
-            float radius = Mathf.Lerp(WiggleAmount, MuzzleRingMaxRadius, Visuals.EaseOut(phase)) * widthScale;
-            DrawRing(muzzleRing, start + forward * (HeatBrightenAmount + 0.5f * phase), right, up, radius,
+            float radius = Mathf.Lerp(0.12f, MuzzleRingMaxRadius, Visuals.EaseOut(phase)) * widthScale;
+            DrawRing(muzzleRing, start + forward * (0.15f + 0.5f * phase), right, up, radius,
                 TravelRingWidth * widthScale, Color.Lerp(glowColor, coreColor, 0.4f), (1f - phase) * 0.8f);
         }
 
@@ -1032,7 +1032,7 @@ namespace AtomicBreathMod
                     Vector3 axisPoint = BeamPoint(start, direction, right, up, t, time, widthScale);
                     // End points stay within 0.15 of the jitter box, so arcs start and end near
                     // the beam. Middle points scatter over 0.3–1.0 of it.
-                    float box = 0.9f * widthScale * (i == 0 || i == ArcPoints - 1 ? HeatBrightenAmount : Random.Range(0.3f, 1f));
+                    float box = ArcSpread * widthScale * (i == 0 || i == ArcPoints - 1 ? 0.15f : Random.Range(0.3f, 1f));
                     arcPoints[i] = axisPoint + right * Random.Range(-box, box) + up * Random.Range(-box, box);
                 }
                 arc.SetPositions(arcPoints);

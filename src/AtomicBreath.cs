@@ -399,7 +399,7 @@ public static class CustomAudio
     // The built-in choice plus whatever audio files the user has dropped into the folder.
     public static List<string> GetChoices()
     {
-        List<string> choices = new() { "Built-in" };
+        List<string> choices = new() { BreathSettings.BuiltInSoundName };
 
         try
         {
@@ -423,7 +423,7 @@ public static class CustomAudio
     {
         // "Built-in" is the first menu choice and means no custom clip, so the caller falls back
         // to its own sound.
-        if (string.IsNullOrEmpty(fileName) || fileName == "Built-in")
+        if (string.IsNullOrEmpty(fileName) || fileName == BreathSettings.BuiltInSoundName)
         {
             return null;
         }
@@ -673,7 +673,6 @@ public class FalloutEffect
         root.transform.position = center;
 
         // Puff sizes follow the blast's scale; emission rates never drop below the base.
-        float plan = sizeScale;
         blastScale = Mathf.Max(1f, sizeScale);
 
         // The soot is the column of cloud: puffs that grow and churn, with the darkest first.
@@ -684,11 +683,11 @@ public class FalloutEffect
             ParticleFx.SmokePuffMaterial,
             new SystemSpec
             {
-                MinSize = SootMinSize * plan,
-                MaxSize = SootMaxSize * plan,
+                MinSize = SootMinSize * sizeScale,
+                MaxSize = SootMaxSize * sizeScale,
                 Lifetime = SootLifetime,
-                MinSpeed = FireHeight * plan,
-                MaxSpeed = 2.2f * plan,
+                MinSpeed = 0.4f * sizeScale,
+                MaxSpeed = 2.2f * sizeScale,
                 Rate = 0f,
                 Shape = ParticleSystemShapeType.Cone,
                 ShapeRadius = radius * SootRadiusFactor,
@@ -705,7 +704,7 @@ public class FalloutEffect
 
         ParticleFx.AddSpin(soot, SootSpin);
 
-        ParticleFx.AddTurbulence(soot, SootTurbulence, SootFrequency, EmberFrequency);
+        ParticleFx.AddTurbulence(soot, SootTurbulence, SootFrequency, 0.6f);
         ParticleFx.SetSortingOrder(soot, SootSortingOrder);
 
         // The haze thickens the volume into the blackness it reads as.
@@ -716,11 +715,11 @@ public class FalloutEffect
             ParticleFx.SmokePuffMaterial,
             new SystemSpec
             {
-                MinSize = HazeMinSize * plan,
-                MaxSize = HazeMaxSize * plan,
+                MinSize = HazeMinSize * sizeScale,
+                MaxSize = HazeMaxSize * sizeScale,
                 Lifetime = HazeLifetime,
                 MinSpeed = 0.2f,
-                MaxSpeed = SootTurbulence,
+                MaxSpeed = 1.2f,
                 Rate = 0f,
                 Shape = ParticleSystemShapeType.Cone,
                 ShapeRadius = radius * HazeRadiusFactor,
@@ -736,7 +735,7 @@ public class FalloutEffect
             emitUpward: true);
 
         ParticleFx.AddSpin(haze, SootSpin);
-        ParticleFx.AddTurbulence(haze, 0.72f, 0.16f, EmberFrequency);
+        ParticleFx.AddTurbulence(haze, 0.72f, 0.16f, 0.6f);
         ParticleFx.SetSortingOrder(haze, SootSortingOrder);
 
         // Ash is small and drifts down toward the ground instead of billowing up.
@@ -759,13 +758,13 @@ public class FalloutEffect
                 MaxScreenSize = 0.03f,
                 Gravity = AshGravity,
                 StartColor = AshColor,
-                MaxParticles = EmberMaxParticles
+                MaxParticles = 2500
             },
             null,
             0.3f);
 
         ParticleFx.AddSpin(ash, 1.5f);
-        ParticleFx.AddTurbulence(ash, 0.9f, 0.35f, EmberFrequency);
+        ParticleFx.AddTurbulence(ash, AshTurbulence, AshFrequency, 0.6f);
 
         // Each drop lives long enough to fall from the cloud to the ground.
         float dropHeight = cloudHeight * RainHeightFactor;
@@ -798,7 +797,7 @@ public class FalloutEffect
                 MaxParticles = RainMaxParticles
             },
             null,
-            RainMinSize);
+            0.05f);
 
         ParticleFx.SetStretched(rain, RainStretch, RainVelocityStretch);
 
@@ -813,8 +812,8 @@ public class FalloutEffect
                 ParticleFx.HotFirePuffMaterial,
                 new SystemSpec
                 {
-                    MinSize = FireMinSize * plan,
-                    MaxSize = FireMaxSize * plan,
+                    MinSize = FireMinSize * sizeScale,
+                    MaxSize = FireMaxSize * sizeScale,
                     Lifetime = FireLifetime,
                     MinSpeed = FireMinRise,
                     MaxSpeed = FireMaxRise,
@@ -828,7 +827,7 @@ public class FalloutEffect
                     MaxParticles = FireMaxParticles
                 },
                 FireTint,
-                RainMinSize,
+                0.05f,
                 emitUpward: true);
 
             ParticleFx.AddSpin(fire, FireSpin);
@@ -861,7 +860,7 @@ public class FalloutEffect
                     MaxParticles = EmberMaxParticles
                 },
                 EmberTint,
-                RainMinSize,
+                0.05f,
                 emitUpward: true);
 
             // Turbulence so the sparks dart instead of drifting.
@@ -869,10 +868,10 @@ public class FalloutEffect
                 embers,
                 EmberTurbulence,
                 EmberFrequency,
-                EmberFrequency);
+                0.6f);
 
             // Stretched along their velocity, so the sparks read as streaks instead of dots.
-            ParticleFx.SetStretched(embers, 2f, SootFrequency);
+            ParticleFx.SetStretched(embers, 2f, 0.08f);
             fireLight = Visuals.CreateLight(
                 root.transform,
                 "FalloutFireLight",
@@ -915,12 +914,12 @@ public class FalloutEffect
             return;
         }
 
-        float soiling = Level(SootStartSeconds);
+        float sootLevel = Level(SootStartSeconds);
         float rainLevel = Level(RainStartSeconds);
 
-        SetRate(soot, SootRate * soiling);
-        SetRate(haze, HazeRate * soiling);
-        SetRate(ash, AshRate * soiling);
+        SetRate(soot, SootRate * sootLevel);
+        SetRate(haze, HazeRate * sootLevel);
+        SetRate(ash, AshRate * sootLevel);
         SetRate(rain, rainRate * rainLevel);
 
         if (fire != null)

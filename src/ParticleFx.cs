@@ -161,9 +161,9 @@ public static class ParticleFx
     private static Texture2D BuildPuff()
     {
         Texture2D texture = new(PuffSize, PuffSize, TextureFormat.RGBA32, false);
-        // With 128 pixels, heart is 63.5, so pixel centres map to exactly -1..1 across the texture
+        // With 128 pixels, center is 63.5, so pixel centres map to exactly -1..1 across the texture
         // and the corners sit at about 1.41.
-        float heart = PuffSize / 2f - 0.5f;
+        float center = PuffSize / 2f - 0.5f;
         float seedX = UnityEngine.Random.Range(0f, 100f);
         float seedY = UnityEngine.Random.Range(0f, 100f);
 
@@ -171,24 +171,24 @@ public static class ParticleFx
         {
             for (int x = 0; x < PuffSize; x++)
             {
-                float dx = (x - heart) / heart;
-                float dy = (y - heart) / heart;
+                float dx = (x - center) / center;
+                float dy = (y - center) / center;
                 float distance = Mathf.Sqrt(dx * dx + dy * dy);
 
                 float u = x / (float)PuffSize;
                 float v = y / (float)PuffSize;
                 // The octave weights 0.55, 0.30 and 0.15 sum to 1, which keeps grain roughly
                 // within 0..1.
-                float fine = 0.55f * Mathf.PerlinNoise(
+                float coarse = 0.55f * Mathf.PerlinNoise(
                     seedX + u * PuffNoiseFrequency,
                     seedY + v * PuffNoiseFrequency);
-                float large = 0.30f * Mathf.PerlinNoise(
+                float medium = 0.30f * Mathf.PerlinNoise(
                     seedX + u * PuffNoiseFrequency * 2f,
                     seedY + v * PuffNoiseFrequency * 2f);
-                float small = 0.15f * Mathf.PerlinNoise(
+                float fine = 0.15f * Mathf.PerlinNoise(
                     seedX + u * PuffNoiseFrequency * 4f,
                     seedY + v * PuffNoiseFrequency * 4f);
-                float grain = fine + large + small;
+                float grain = coarse + medium + fine;
 
                 // The edge reaches zero at distance 1/(0.75+0.5*grain), between 0.8 and 1.33.
                 // Example: distance 0.5 and grain 0.5 give 0.5^1.6 * 0.775, about 0.26.
@@ -236,7 +236,7 @@ public static class ParticleFx
     private static Texture2D BuildHotPuff()
     {
         Texture2D texture = new(PuffSize, PuffSize, TextureFormat.RGBA32, false);
-        float heart = PuffSize / 2f - 0.5f;
+        float center = PuffSize / 2f - 0.5f;
         float seedX = UnityEngine.Random.Range(0f, 100f);
         float seedY = UnityEngine.Random.Range(0f, 100f);
 
@@ -244,8 +244,8 @@ public static class ParticleFx
         {
             for (int x = 0; x < PuffSize; x++)
             {
-                float dx = (x - heart) / heart;
-                float dy = (y - heart) / heart;
+                float dx = (x - center) / center;
+                float dy = (y - center) / center;
                 float distance = Mathf.Sqrt(dx * dx + dy * dy);
 
                 float u = x / (float)PuffSize;
@@ -365,9 +365,8 @@ public static class ParticleFx
                 float rise = Mathf.Clamp01(Mathf.Min(height * 6f, 1f));
                 float fade = Mathf.Clamp01((1f - height) * 1.4f + 0.2f * grain);
                 float alpha = normalized * normalized * rise * fade;
-                float mask = Mathf.Clamp01(alpha);
 
-                texture.SetPixel(x, y, new Color(1f, 1f, 1f, mask));
+                texture.SetPixel(x, y, new Color(1f, 1f, 1f, Mathf.Clamp01(alpha)));
             }
         }
 
